@@ -182,7 +182,7 @@ public partial class App : Application
             base.OnStartup(e);
             var w = new PartyWindow(Settings.Load()) { Left = 40, Top = 40 };
             w.Show();
-            w.Update(new()
+            w.Update(new List<PartyMember>
             {
                 new("Rexford", "Tyrannosaurus", 1200,  300, 0.92, true,
                     new("gold", "gold", true, ""), ""),

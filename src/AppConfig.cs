@@ -144,5 +144,5 @@ internal static class AppConfig
         // to a fixed confirmation text.
         return v.Length == 0 ? null : v;
     }
-    public sealed record MenuItem(string Label, string Path, string Query, string Ok, string Confirm, string Special);
+    public sealed record MenuItem(string Label, string Path, string Query, string Ok, string Confirm = "", string Special = "");
 }

@@ -12,7 +12,7 @@ namespace SolriVan;
 /// EXT_meshopt_compression-wrapped.</summary>
 internal static class Glb
 {
-    public static MeshGeometry3D LoadBody(Stream f)
+    public static (MeshGeometry3D Mesh, double[] Uv) LoadBody(Stream f)
     {
         var r = new BinaryReader(f);
         // The little-endian "glTF" magic number.
@@ -81,6 +81,8 @@ internal static class Glb
         var pos = Accessor(attributes.GetProperty("POSITION").GetInt32(), out _);
         var nrm = attributes.TryGetProperty("NORMAL", out var norm) ? Accessor(norm.GetInt32(), out _) : null;
         var idx = Accessor(primitive.GetProperty("indices").GetInt32(), out _);
+        // The raw TEXCOORD_0 pairs (u, v); null where the file has none, which the view checks.
+        var uv = attributes.TryGetProperty("TEXCOORD_0", out var tex) ? Accessor(tex.GetInt32(), out _) : null;
 
         // Vertex count; indices must stay below it.
         var n = pos.Length / 3;
@@ -121,7 +123,7 @@ internal static class Glb
         }
         // Frozen so the shared cached mesh cannot be changed.
         mesh.Freeze();
-        return mesh;
+        return (mesh, uv!);
     }
 
     private static int GetPropertyOrDefault(this JsonElement e, string name)

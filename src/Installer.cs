@@ -53,6 +53,10 @@ public static class Installer
     // below runs in the not-yet-installed copy
     public static bool Run(string[] args)
     {
+        if (args.Contains("--uninstall")) { Uninstall(); return true; }
+        // --updated skips the dialog so a restart after a self-update starts normally even if the
+        // path check fails.
+        if (args.Contains("--portable") || IsInstalled || args.Contains("--updated")) return false; // nothing to do: start normally
         SetupLog.Step("install window: creating");
         var window = new InstallWindow();
         window.ContentRendered += (_, _) =>

@@ -160,49 +160,6 @@ public partial class LauncherWindow : Window
         if (current == "sound") Page.Content = SoundPage();
     }
 
-    async Task LoadStats()
-    {
-        try
-        {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
-            var json = await http.GetStringAsync(cfg.Server.TrimEnd('/') + "/api/stats");
-            // Clone gives an element that no longer depends on the parsed document.
-            statsData = JsonDocument.Parse(json).RootElement.Clone();
-            // The supporters request has its own try. If it fails, the earlier supporters value is
-            // kept and the stats still show.
-            try
-            {
-                var s = await http.GetStringAsync(cfg.Server.TrimEnd('/') + "/api/stats/supporters");
-                supporters = JsonDocument.Parse(s).RootElement.Clone();
-            }
-            catch { }
-            statsMsg = "";
-        }
-        catch { statsMsg = "โหลดอันดับไม่ได้ ลองใหม่อีกครั้ง"; }
-        if (current == "stats") Page.Content = StatsPage();
-    }
-
-    // ปุ่มรีเฟรชข้อมูลจากเซิร์ฟเวอร์ — มีเวลาพักกันกดถี่
-    Button RefreshButton(string key, Thickness margin, Func<Task> load)
-    {
-        var b = new Button { Style = (Style)FindResource("Pill"), HorizontalAlignment = HorizontalAlignment.Left, Margin = margin };
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        // The countdown rounds up. With 9.3 s left it shows 10, and with 0.2 s it shows 1. When
-        // the wait is over the timer stops itself.
-        void Paint() { if (refreshUntil.GetValueOrDefault(key) > DateTime.Now) { var s = (int)(refreshUntil[key] - DateTime.Now).TotalSeconds + 1; b.IsEnabled = false; b.Content = $"รอสักครู่… {s}"; } else { b.IsEnabled = true; b.Content = "↻ รีเฟรช"; timer.Stop(); } }
-        timer.Tick += (_, _) => Paint();
-        b.Loaded += (_, _) => timer.Start();
-        // Stops ticking once the button leaves the tree, for example when the page is replaced.
-        b.Unloaded += (_, _) => timer.Stop();
-        b.Click += async (_, _) =>
-        {
-            // The cooldown is set before loading, so a failed or slow load still counts. It is
-            // stored by key, which carries it over to any button rebuilt with the same key.
-            refreshUntil[key] = DateTime.Now.AddSeconds(10); Paint(); timer.Start(); await load();
-        };
-        Paint();
-        return b;
-    }
     /// <summary>
     /// Minutes are truncated. 59 s shows as 0 minutes, and 3725 s as 1 hour 2 minutes.
     /// </summary>

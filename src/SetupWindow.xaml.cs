@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SolriVan.Overlay;
 using WpfMedia = System.Windows.Media;
 using WpfKey = System.Windows.Input.Key;
 

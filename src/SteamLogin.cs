@@ -23,7 +23,7 @@ public static class SteamLogin
     /// Single sign-in for everything. Prefers the site bridge; if the site is
     /// unreachable, falls back to the direct OpenID flow and lets the server
     /// verify the assertion.
-    public static async Task<Session?> SignInToServer(string server, CancellationToken ct)
+    public static async Task<Session?> SignInToServer(string server, CancellationToken ct = default)
     {
         bool siteUp;
         try
