@@ -126,12 +126,13 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         SetupLog.Step("OnStartup");
-        DispatcherUnhandledException += (_, ex) =>
+        System.Windows.Threading.DispatcherUnhandledExceptionEventHandler installError = (_, ex) =>
         {
             SetupLog.Step("UI error " + ex.Exception);
             ex.Handled = true;
             try { MessageBox.Show("ติดตั้งไม่สำเร็จ: " + ex.Exception.Message + "\n\nรายละเอียดอยู่ในไฟล์ " + SetupLog.File, "Unicorn Island"); } catch { }
         };
+        DispatcherUnhandledException += installError;
         AppDomain.CurrentDomain.UnhandledException += (_, ex) => SetupLog.Step("crash " + ex.ExceptionObject);
         TaskScheduler.UnobservedTaskException += (_, ex) => { SetupLog.Step("task error " + ex.Exception); ex.SetObserved(); };
 
@@ -277,6 +278,7 @@ public partial class App : Application
                 Dispatcher.BeginInvoke(() => ShowRequested?.Invoke());
         }) { IsBackground = true }.Start();
 
+        DispatcherUnhandledException -= installError; // past the install phase: UI errors are logged, not shown as install failures
         DispatcherUnhandledException += (_, ex) =>
         {
             try

@@ -157,7 +157,7 @@ public partial class SetupWindow : Window {
                 ShowAccount();
                 cfg.SteamId = steamId;
                 cfg.Key = token;
-                cfg.Save();
+                if (!App.SetupPreview) cfg.Save(); // the layout preview never touches the live config
                 Msg.Text = "";
                 GoStep(2);
             }
