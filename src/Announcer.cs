@@ -64,6 +64,59 @@ namespace SolriVan
         /// <summary>เสียงทดสอบ — ใช้ในหน้าตั้งค่า</summary>
         public static void Test(int volume) => Say("ทดสอบ · เซิร์ฟจะรีสตาร์ทในอีก 10 นาที", true, volume);
 
+        /// <summary>เล่นคลิปเสียงเดียวในเครื่อง — ฟังตัวอย่าง / เสียงวาร์ป</summary>
+        public static void Preview(string clip, int volume)
+        {
+            // Like Say, the blocking clip playback runs on a pool thread.
+            Task.Run(() =>
+            {
+                try
+                {
+                    double level = Math.Clamp(volume, 0, 100) / 100d;
+                    if (level <= 0) return;
+                    PlayClip(clip, level);
+                }
+                catch { }
+            });
+        }
+
+        /// <summary>เสียงสั้นบอกผล — ขึ้น = สำเร็จ, ลง = ไม่สำเร็จ</summary>
+        public static void Ping(int volume, bool ok)
+        {
+            try
+            {
+                double level = Math.Clamp(volume, 0, 100) / 100d;
+                if (level <= 0) return;
+                // Two short notes: rising for a positive cue, falling and lower for a negative one.
+                var notes = ok
+                    ? new[] { (783.99, 0.0), (1046.5, 0.09) }
+                    : new[] { (392.0, 0.0), (293.66, 0.12) };
+                // 0.35 seconds of mono audio at 44100 Hz.
+                int n = 44100 * 35 / 100;
+                var pcm = new float[n];
+                foreach (var (f, start) in notes)
+                {
+                    for (int i = (int)(start * 44100), k = 0; i + k < n; k++)
+                    {
+                        double t = k / 44100.0;
+                        // Same envelope shape as Chime, with a faster decay for a short cue.
+                        double env = Math.Min(1, t / 0.01) * Math.Exp(-t * 12);
+                        pcm[i + k] += (float)(env * Math.Sin(2 * Math.PI * f * t));
+                    }
+                }
+                float peak = (float)(0.07 * level); // เท่าระฆังตอน 100%
+                for (int k = 0; k < n; k++) pcm[k] *= peak;
+                var bytes = new byte[n * 4];
+                Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+                var stream = new RawSourceWaveStream(new MemoryStream(bytes), WaveFormat.CreateIeeeFloatWaveFormat(44100, 1));
+                var output = new WaveOutEvent();
+                output.Init(stream);
+                output.PlaybackStopped += (_, _) => { output.Dispose(); stream.Dispose(); };
+                output.Play();
+            }
+            catch { }
+        }
+
         /// <summary>ระฆังสามโน้ต สังเคราะห์แล้วเล่นด้วย NAudio</summary>
         private static void Chime(double level, bool opening)
         {

@@ -10,7 +10,7 @@ namespace SolriVan;
 
 public partial class LauncherWindow
 {
-    private async Task LoadSkin(bool poll, bool resetEdits)
+    private async Task LoadSkin(bool poll, bool resetEdits = false)
     {
         try
         {

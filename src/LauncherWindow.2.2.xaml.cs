@@ -28,7 +28,7 @@ public partial class LauncherWindow : Window
         if (current == "roles") Page.Content = RolesPage();
     }
 
-    private async Task LoadStorage()
+    private async Task LoadStorage(bool quiet = false)
     {
         try
         {

@@ -99,7 +99,7 @@ public partial class LauncherWindow : Window
     }
 
     /* ── Revive (ชุบ): ชุด API /api/revive/* — token เดียวกับคลัง ── */
-    private string ReviveUrl(string path, string extra = "")
+    private string ReviveUrl(string path = "", string extra = "")
         => $"{cfg.Server.TrimEnd('/')}/api/revive{path}?token={Uri.EscapeDataString(cfg.Key)}{extra}";
 
     private async Task LoadRevive()
@@ -290,7 +290,7 @@ public partial class LauncherWindow : Window
         => $"{cfg.Server.TrimEnd('/')}{path}?token={Uri.EscapeDataString(cfg.Key)}{extra}";
 
     /// <summary>ป้าย role — ไอคอน · ชื่อ · สี</summary>
-    public static (string Icon, string Name, Color C) RoleBadge(string role) => role switch
+    public static (string Sf, string Th, Color C) RoleBadge(string role) => role switch
     {
         "owner"  => ("👑", "เจ้าของ", Color.FromRgb(245, 158, 11)),
         "admin"  => ("🛡️", "แอดมิน", Color.FromRgb(255, 77, 109)),

@@ -224,6 +224,29 @@ namespace SolriVan
             if (ltd) cs.Children.Add(T("LIMITED · ไม่วางขาย", 12, FontWeights.Bold, Color.FromRgb(156, 53, 95)));
             else if (couple != null && daily != null) cs.Children.Add(T($"Fossil จำกัด {daily} ชิ้น/วัน · เหลือ {Math.Max(0, daily.Value - sold)}", 12, null, Soft));
             if (has) cs.Children.Add(T("✓ มีแล้ว · ใส่ได้ที่หน้าโปรไฟล์", 12, FontWeights.Bold, Color.FromRgb(27, 91, 133)));
+            // ปุ่มราคา: ยืนยันก่อนซื้อ · pay = "couple" เมื่อจ่ายด้วยราคา Coupon
+            UIElement BuyBtn(string cur, long amount, bool enabled, string? pay)
+            {
+                var b = new Button { Content = Price(cur, amount), Style = (Style)FindResource("PillPrimary"), IsEnabled = enabled, Height = 36, Margin = new Thickness(2, 0, 2, 0) };
+                b.Click += async (_, _) =>
+                {
+                    // The note shown depends on the grant prefix: carcass items, slot items, or
+                    // anything else.
+                    string note = grant.StartsWith("carcass:")
+                        ? "ของจะเข้าช่องเก็บของ กดใช้ได้ตอนอยู่ในเกม"
+                        : grant.StartsWith("slot:")
+                            ? "ช่องเก็บไดโนเพิ่ม 1 ช่อง ถาวร"
+                            : "หักจากยอดของคุณ แล้วได้ของทันที";
+                    if (!Confirm.Ask(this, "ซื้อ \"" + name + "\"?", note + "\nซื้อแล้วไม่คืน · กดยอมรับ = ยอมรับข้อตกลงการใช้งาน (game-terms.example/terms)", "ยอมรับข้อตกลงและซื้อ", false, "🛍\uFE0F"))
+                        return;
+                    // Disabled before the await so a second click cannot buy twice; the shop
+                    // reload rebuilds the card.
+                    b.IsEnabled = false;
+                    await ShopPost("/api/shop/buy", "&id=" + Uri.EscapeDataString(id) + (pay != null ? "&pay=" + pay : ""),
+                        grant.StartsWith("carcass:") ? "✓ ซื้อ " + name + " แล้ว อยู่ในช่องเก็บของ" : "✓ ได้ " + name + " แล้ว");
+                };
+                return b;
+            }
             var btns = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1, Margin = new Thickness(0, 8, 0, 0) };
             // Limited or already owned items get no buy buttons at all.
             if (!ltd && !has) {

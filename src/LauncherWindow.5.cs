@@ -70,7 +70,7 @@ public partial class LauncherWindow : Window
         foreach (var (text, classic) in new[] { ("สีปัจจุบัน (สีเยอะ)", false), ("สีเก่า (ก่อนปรับ)", true) })
         {
             var b = new Button { Content = text, Style = (Style)FindResource(gzClassic == classic ? "PillPrimary" : "Pill"), Height = 30, Margin = new Thickness(0, 0, 6, 0) };
-            b.Click += (_, _) => { gzClassic = classic; Close(); ShowSettings(); };
+            b.Click += (_, _) => { gzClassic = classic; Show(current); };
             toggle.Children.Add(b);
         }
         stack.Children.Add(toggle);
@@ -90,7 +90,7 @@ public partial class LauncherWindow : Window
             var on = k == running && parts![0].Split(',', StringSplitOptions.RemoveEmptyEntries).All(p => p.EndsWith(":" + k));
             var cv = new StackPanel { Width = 132 };
             cv.Children.Add(new TextBlock { Text = bg, Foreground = Brushes.White, FontWeight = FontWeights.Bold, FontSize = 14, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-            cv.Children.Add(FlowPreview(k, by));
+            cv.Children.Add(FlowPreview(k, by, true));
             var b = new Button { Content = on ? "✓ กำลังใช้" : "ใส่", Style = (Style)FindResource(on ? "Pill" : "PillPrimary"), Height = 30, Margin = new Thickness(0, 8, 0, 0), IsEnabled = !on };
             // The finally block resets pillInPlace and disposes the watch even when gzApply
             // throws.
@@ -124,11 +124,11 @@ public partial class LauncherWindow : Window
 
         stack.Children.Add(T(gzClassic ? "③ ปรับเอง (สีเก่า): เลือกสีให้แต่ละส่วน (ผสมได้) · — = ไม่เรือง (ดำ)" : "③ ปรับเอง (สีปัจจุบัน): เลือกสีให้แต่ละส่วน (ผสมได้) · — = ไม่เรือง (ดำ)", 13, FontWeights.Bold));
 
-        // Stops follow GzOrder, not mix order. A key is included if it appears as a
-        // space-separated token in any part's value. Null and "" values contribute nothing.
-        var previewStops = GzOrder.Where(k => gzMix.Any(kv => (kv.Value ?? "").Split(' ').Contains(k)))
-                                  .Select(k => (k, Om((k, _, _) => k == k))).ToArray();
-        var customPreview = FlowPreview("mix", System.Windows.Media.Colors.Black, stops: previewStops);
+        // Stops follow GzRowFields order, not mix order: each part in the mix, with the colour of
+        // the GzSets entry it names ("" or an unknown key gives a transparent black stop).
+        var previewStops = GzRowFields.Where(f => gzMix.ContainsKey(f))
+                                      .Select(f => (f, GzSets.FirstOrDefault(g => g.k == gzMix[f]).hx)).ToArray();
+        var customPreview = FlowPreview("mix", System.Windows.Media.Colors.Black, true, previewStops);
         if (customPreview is FrameworkElement pfe) pfe.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         stack.Children.Add(customPreview);
 
@@ -158,7 +158,7 @@ public partial class LauncherWindow : Window
                     // Only the pending mix changes here. Nothing is sent until the apply button is
                     // used.
                     gzMix[fld] = k;
-                    Close(); ShowSettings();
+                    Show(current);
                 };
                 row.Children.Add(b);
             }

@@ -40,13 +40,13 @@ public partial class LauncherWindow : Window
     private readonly DispatcherTimer hudPreview = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private DateTime shopAt = DateTime.MinValue;
     private DateTime previewEnd = DateTime.MinValue;
-    private readonly Dictionary<string, (Border row, TextBlock status)> partRows = [];
+    private readonly Dictionary<string, (Border chip, TextBlock text)> partRows = [];
     private readonly Dictionary<string, string> skinGame = [];
     private string skinBody = "", skinJobKind = "";
     private readonly Dictionary<string, double> adultFrom = [];
     private readonly Dictionary<string, int> patternCount = [];
     private readonly HashSet<string> rainbowParts = ["BodyColor"];
-    private readonly List<(Rectangle[] bars, string mode, Color from, bool against, (string color, Color value)[] era)> flowPreviews = [];
+    private readonly List<(Rectangle[] bars, string mode, Color from, bool against, (string fld, Color live)[] era)> flowPreviews = [];
     private readonly DateTime flowStart = DateTime.UtcNow;
     private double rainbowPeriod = 6, duoPeriod = 4;
     private string modelCls = "";

@@ -97,9 +97,8 @@ public partial class LauncherWindow : Window
         grid.Children.Add(left);
 
         var right = new StackPanel();
-        // The heading always names the first part the player has, in SkinParts order, not the
-        // selected skinPart; this throws if skinEdit holds none of the parts.
-        var part0 = SkinParts.First(pp => skinEdit.ContainsKey(pp.Item1)).Item2;
+        // The heading names the selected skinPart, the part the swatches below change.
+        var part0 = SkinParts.First(pp => pp.Item1 == skinPart).Item2;
         right.Children.Add(T($"สี{part0}", 15, FontWeights.Bold, null));
 
         var wrap = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };

@@ -28,7 +28,7 @@ public partial class LauncherWindow
         card.Children.Add(T("ของที่ยังไม่ได้ใช้ · กรอบรูป / สีชื่อ / การ์ดฆ่าที่ปลดล็อกแล้ว เปลี่ยนได้ที่หน้ากรอบรูป", 12.5, FontWeights.Normal, Soft));
         var toCosmetics = new Button { Content = "ไปหน้ากรอบรูป & สีชื่อ", Style = (Style)FindResource("Pill"), Height = 32,
                                      HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
-        toCosmetics.Click += (_, _) => Go("roles");
+        toCosmetics.Click += (_, _) => OpenLooks();
         card.Children.Add(toCosmetics);
         if (shopMsg != "")
             card.Children.Add(T(shopMsg, 13, FontWeights.SemiBold,
@@ -69,12 +69,12 @@ public partial class LauncherWindow
             string kind = plant ? "ต้นผลไม้" : known ? "Dino Boost" : "ซาก";
             // The category filter runs after classification, because tabs match on the derived
             // kind label.
-            if (!InCat(kind)) continue;
-            string cost = known ? boost.cost : "ซาก " + kv.Name;
-            string done = known ? boost.done : "✓ วางซาก " + kv.Name + " แล้ว ดูตรงหน้าไดโนของคุณ";
+            if (!InBagCat(kind)) continue;
+            string cost = known ? boost.Name : "ซาก " + kv.Name;
+            string done = known ? boost.Done : "✓ วางซาก " + kv.Name + " แล้ว ดูตรงหน้าไดโนของคุณ";
             // Boosts with an item name use the items folder. Everything else uses the lowercased
             // name, e.g. "Abc" becomes /shop/cans/abc.png.
-            var pic = WebPic(known && boost.item != "" ? $"/shop/items/{boost.item}.png" : $"/shop/cans/{kv.Name.ToLowerInvariant()}.png", 72);
+            var pic = WebPic(known && boost.Pic != "" ? $"/shop/items/{boost.Pic}.png" : $"/shop/cans/{kv.Name.ToLowerInvariant()}.png", 72);
             string n = kv.Name;
             grid.Children.Add(BagTile(pic, kind, $"{cost} ×{kv.Value.GetInt32()}",
                 (plant ? "ปลูกในเกม" : known ? "ใช้ในเกม" : "วางในเกม", () => _ = BagUse(n, done)),
@@ -82,12 +82,12 @@ public partial class LauncherWindow
         }
         // The revive card tile needs the revive data loaded and a card count above zero. Its
         // button opens the resurrect page rather than using the card.
-        if (InCat("ใบชุบ") && revive is { } rv && rv.TryGetProperty("cards", out var cds) && cds.GetInt32() > 0)
+        if (InBagCat("ใบชุบ") && revive is { } rv && rv.TryGetProperty("cards", out var cds) && cds.GetInt32() > 0)
         {
             var cardPic = new System.Windows.Controls.Image { Height = 72, Stretch = Stretch.Uniform };
             // A missing or unreadable asset leaves the image empty instead of breaking the page.
             try { cardPic.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/ui/revive_card.png")); } catch { }
-            grid.Children.Add(BagTile(cardPic, "ใบชุบ", $"ใบชุบไดโน ×{cds.GetInt32()}", ("ไปหน้าชุบ", () => Go("resurrect")), true));
+            grid.Children.Add(BagTile(cardPic, "ใบชุบ", $"ใบชุบไดโน ×{cds.GetInt32()}", ("ไปหน้าชุบ", () => OpenRevive()), true));
         }
         if (grid.Children.Count == 0)
             bagCard.Children.Add(T(bagCat == "ทั้งหมด" ? "กระเป๋าว่าง · ซื้อของได้ที่เมนูร้านค้า" : "ไม่มีของในหมวดนี้", 13, null, Soft));
@@ -97,7 +97,7 @@ public partial class LauncherWindow
         codeRow.Children.Add(T("มีโค้ด?", 13, FontWeights.Bold));
         var codeBox = new TextBox { Width = 200, Height = 34, Margin = new Thickness(10, 0, 8, 0), CharacterCasing = System.Windows.Controls.CharacterCasing.Upper, MaxLength = 24, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         var codeBtn = new Button { Content = "รับของ", Style = (Style)FindResource("PillPrimary") };
-        codeBtn.Click += (_, _) => _ = RedeemCode(codeBox, codeBtn);
+        codeBtn.Click += (_, _) => _ = RedeemFromBox(codeBox, codeBtn);
         codeRow.Children.Add(codeBox); codeRow.Children.Add(codeBtn);
         bagCard.Children.Add(codeRow);
         p.Children.Add(Card(bagCard));

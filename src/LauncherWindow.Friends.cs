@@ -10,7 +10,7 @@ namespace SolriVan;
 public partial class LauncherWindow
 {
     JsonElement? friendData, tradeData;
-    string sendToSteam = "", sendToName = "";
+    string? sendToSteam = null, sendToName = "";
     /// <summary>
     /// Highest "at" timestamp already shown as an outcome. It starts at 0, so the first load
     /// reports the newest result.

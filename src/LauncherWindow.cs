@@ -171,7 +171,7 @@ public partial class LauncherWindow : Window
                 int left = CheckLeft(ch);
                 // An outgoing trade under check has no cancel button.
                 tr.Children.Add(left > 0 ? TradeRow($"ส่ง {Dino(Str(ch, "cls"))} ให้ {Str(ch, "name")} · เขากดรับแล้ว  ·  🔍 กำลังตรวจสอบ {left} วิ")
-                    : TradeRow($"ส่ง {Dino(Str(ch, "cls"))} ให้ {Str(ch, "name")} · รอเขากดรับ", ("ยกเลิก", async () => { await TradeCancel(id); })));
+                    : TradeRow($"ส่ง {Dino(Str(ch, "cls"))} ให้ {Str(ch, "name")} · รอเขากดรับ", ("ยกเลิก", async () => { await CancelTrade(id); })));
                 tn++;
             }
             // The trade card is added only when it has rows. The slot picker below is shown
@@ -196,7 +196,7 @@ public partial class LauncherWindow : Window
                     // just above.
                     string to = sendToSteam!; string toName = sendToName ?? "";
                     var b = new Button { Content = $"{cls}  ·  โต {g}%  {(Str(ch, "gender") == "Female" ? "♀" : "♂")}", Style = (Style)FindResource("Pill"), Margin = new Thickness(0, 0, 8, 8) };
-                    b.Click += async (_, _) => { await TradeSend(to, toName, sid); };
+                    b.Click += async (_, _) => { await SendTrade(cls, toName, g, sid, to); };
                     grid.Children.Add(b);
                 }
                 pick.Children.Add(grid);

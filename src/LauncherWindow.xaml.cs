@@ -234,7 +234,7 @@ public partial class LauncherWindow : Window
         return card;
     }
 
-    Button RequestTab(string icon, string label, int count, string tab, bool alert)
+    Button RequestTab(string icon, string label, int count, string tab, bool alert = false)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         content.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe UI Emoji"), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });

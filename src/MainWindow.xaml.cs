@@ -1547,7 +1547,7 @@ public partial class MainWindow : Window
             Who.Text = "";
             Cls.Text = "Coral Haven";
             sanctWarn.SetActive(false);
-            GenderPill.Visibility = FacingPill.Visibility = PrimePill.Visibility = ZonePill.Visibility = Visibility.Collapsed;
+            GenderPill.Visibility = PrimePill.Visibility = ZonePill.Visibility = Visibility.Collapsed;
             NorthLetter.Visibility = Visibility.Collapsed;
             LatLong.Text = "ยังไม่ได้อยู่ในเซิร์ฟ";
             SetDinoIcon(null);

@@ -29,7 +29,7 @@ public partial class LauncherWindow
         bytes[1] = (byte)(pattern is >= 0 and < 255 ? pattern.Value : 255);
         for (var i = 0; i < SkinParts.Length; i++)
         {
-            var hex = colours.GetValueOrDefault(SkinParts[i].field, "808080");
+            var hex = colours.GetValueOrDefault(SkinParts[i].key, "808080");
             for (var k = 0; k < 3; k++)
                 bytes[2 + i * 3 + k] = Convert.ToByte(hex.Substring(k * 2, 2), 16);
         }
@@ -55,7 +55,7 @@ public partial class LauncherWindow
             if (bytes.Length < 2 + SkinParts.Length * 3 || bytes[0] != 1) return null;
             var colours = new Dictionary<string, string>();
             for (var i = 0; i < SkinParts.Length; i++)
-                colours[SkinParts[i].field] = $"{bytes[2 + i * 3]:X2}{bytes[3 + i * 3]:X2}{bytes[4 + i * 3]:X2}";
+                colours[SkinParts[i].key] = $"{bytes[2 + i * 3]:X2}{bytes[3 + i * 3]:X2}{bytes[4 + i * 3]:X2}";
             return (colours, bytes[1] == 255 ? null : bytes[1]);
         }
         catch { return null; }
