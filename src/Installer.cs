@@ -18,7 +18,8 @@ public static class Installer
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ObdaLia";
     // The CDN first; the server itself is the fallback
     const string CdnBase = "https://downloads.example";
-    const string Direct = "http://203.0.113.10:8080";
+    // The community server itself (Settings.Server), the second download source.
+    static string Direct => Settings.Load().Server.TrimEnd('/');
     const string RuntimeUrl = "https://aka.ms/dotnet/9.0/windowsdesktop-runtime-win-x64.exe";
 
     // %LocalAppData%\SolriVan — home of the installed binary
