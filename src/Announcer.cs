@@ -104,15 +104,7 @@ namespace SolriVan
                         pcm[i + k] += (float)(env * Math.Sin(2 * Math.PI * f * t));
                     }
                 }
-                float peak = (float)(0.07 * level); // เท่าระฆังตอน 100%
-                for (int k = 0; k < n; k++) pcm[k] *= peak;
-                var bytes = new byte[n * 4];
-                Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
-                var stream = new RawSourceWaveStream(new MemoryStream(bytes), WaveFormat.CreateIeeeFloatWaveFormat(44100, 1));
-                var output = new WaveOutEvent();
-                output.Init(stream);
-                output.PlaybackStopped += (_, _) => { output.Dispose(); stream.Dispose(); };
-                output.Play();
+                PlayPcm(pcm, (float)(0.07 * level)); // เท่าระฆังตอน 100%
             }
             catch { }
         }
@@ -138,7 +130,13 @@ namespace SolriVan
                     pcm[i + k] += (float)(env * (Math.Sin(2 * Math.PI * f * t) + 0.25 * Math.Sin(4 * Math.PI * f * t)));
                 }
             }
-            float peak = (float)(0.07 * level); // 0.07 ตอน 100%
+            PlayPcm(pcm, (float)(0.07 * level)); // 0.07 ตอน 100%
+        }
+
+        /// <summary>Scales mono 44.1 kHz samples by peak and plays them without blocking.</summary>
+        private static void PlayPcm(float[] pcm, float peak)
+        {
+            int n = pcm.Length;
             for (int k = 0; k < n; k++) pcm[k] *= peak;
             // Four bytes for each float sample, matching the IEEE-float wave format used below.
             var bytes = new byte[n * 4];

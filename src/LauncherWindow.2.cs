@@ -136,6 +136,10 @@ public partial class LauncherWindow : Window
     // แถบลาก: เลื่อนเฉยๆ ไม่บันทึก · ตอนปล่อย/ปิดช่องจึงบันทึก (+ คงสถานะ HUD)
     // แถบเลื่อน + ตัวเลขข้าง: label | แถบ | ค่า ยืดเต็มกว้าง
     private UIElement Slide(string label, double min, double max, double value, Func<double, string> show, Action<double> set)
+        => SliderRow(label, min, max, value, show, v => { set(v); HudChanged(); });
+
+    // The same row, saving through the given action only.
+    private UIElement SliderRow(string label, double min, double max, double value, Func<double, string> show, Action<double> save)
     {
         var row = new DockPanel { Margin = new Thickness(0, 4, 0, 8) };
         var head = T(label, 13, FontWeights.SemiBold);
@@ -152,12 +156,12 @@ public partial class LauncherWindow : Window
         var slider = new Slider { Minimum = min, Maximum = max, Value = value, VerticalAlignment = VerticalAlignment.Center };
         slider.ValueChanged += (_, e) => read.Text = show(e.NewValue);
         // Dragging only updates the readout. Saving happens on mouse release or on losing focus.
-        slider.PreviewMouseLeftButtonUp += (_, _) => { set(slider.Value); HudChanged(); };
+        slider.PreviewMouseLeftButtonUp += (_, _) => save(slider.Value);
         slider.LostKeyboardFocus += (_, _) =>
         {
             // Compares against the value the row was built with, not the last saved one. A change
             // of 0.001 or less is not saved.
-            if (Math.Abs(slider.Value - value) > 0.001) { set(slider.Value); HudChanged(); }
+            if (Math.Abs(slider.Value - value) > 0.001) save(slider.Value);
         };
         row.Children.Add(slider);
         return row;

@@ -108,26 +108,29 @@ public partial class LauncherWindow
         // With no players, the empty wrap and the refresh button are still added below this text.
         if (list.Count == 0) st.Children.Add(T("ตอนนี้ยังไม่มีใครออนไลน์", 13, FontWeights.Normal, Soft));
         var wrap = new WrapPanel();
-        foreach (var (name, role) in list)
-        {
-            var chip = new Border
-            {
-                CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Color.FromArgb(192, 255, 255, 255)),
-                Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 8, 8),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(220, 235, 255)), BorderThickness = new Thickness(1.5),
-            };
-            var inner = new StackPanel { Orientation = Orientation.Horizontal };
-            inner.Children.Add(Badge(role));
-            var label = T(name, 13.5, FontWeights.SemiBold);
-            label.Margin = new Thickness(8, 0, 0, 0);
-            label.VerticalAlignment = VerticalAlignment.Center;
-            inner.Children.Add(label);
-            chip.Child = inner;
-            wrap.Children.Add(chip);
-        }
+        foreach (var (name, role) in list) wrap.Children.Add(PlayerChip(name, role));
         st.Children.Add(wrap);
         st.Children.Add(RefreshButton("online", new Thickness(0, 4, 0, 0), LoadOnline));
         return Card(st);
+    }
+
+    // One online player: role badge and name on a rounded chip.
+    Border PlayerChip(string name, string role)
+    {
+        var chip = new Border
+        {
+            CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Color.FromArgb(192, 255, 255, 255)),
+            Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 8, 8),
+            BorderBrush = new SolidColorBrush(Color.FromRgb(220, 235, 255)), BorderThickness = new Thickness(1.5),
+        };
+        var inner = new StackPanel { Orientation = Orientation.Horizontal };
+        inner.Children.Add(Badge(role));
+        var label = T(name, 13.5, FontWeights.SemiBold);
+        label.Margin = new Thickness(8, 0, 0, 0);
+        label.VerticalAlignment = VerticalAlignment.Center;
+        inner.Children.Add(label);
+        chip.Child = inner;
+        return chip;
     }
 
     // Circular avatar from a URL, with a name-initial fallback underneath.

@@ -423,24 +423,6 @@ public partial class LauncherWindow
             row.Children.Add(control);
             return row;
         }
-        // Like Slide on the HUD page, but saves through the given setter only.
-        UIElement Level(string label, double min, double max, double value, Func<double, string> show, Action<double> set)
-        {
-            var box = new DockPanel();
-            var read = T(show(value), 13, FontWeights.Bold, Pink);
-            read.Width = 70;
-            read.TextAlignment = TextAlignment.Right;
-            read.VerticalAlignment = VerticalAlignment.Center;
-            DockPanel.SetDock(read, Dock.Right);
-            box.Children.Add(read);
-            var slider = new Slider { Minimum = min, Maximum = max, Value = value, VerticalAlignment = VerticalAlignment.Center };
-            slider.ValueChanged += (_, e) => read.Text = show(e.NewValue);
-            // Saved on release or when focus leaves, not while dragging.
-            slider.PreviewMouseLeftButtonUp += (_, _) => set(slider.Value);
-            slider.LostKeyboardFocus += (_, _) => { if (Math.Abs(slider.Value - value) > 0.001) set(slider.Value); };
-            box.Children.Add(slider);
-            return Row(label, box);
-        }
         CheckBox Check(string text, bool on, Action<bool> set)
         {
             var c = new CheckBox { Content = text, IsChecked = on, Margin = new Thickness(0, 4, 0, 4), FontSize = 13 };
@@ -497,7 +479,7 @@ public partial class LauncherWindow
             keyBox.PreviewMouseDown += (_, e) => CaptureMouseKey(keyBox, e);
             vs.Children.Add(Row("ปุ่มพูด", keyBox));
         }
-        else vs.Children.Add(Level("ความไวไมค์", 0, 1, cfg.VoiceThreshold, v => $"{v:P0}", SetVoiceThreshold));
+        else vs.Children.Add(SliderRow("ความไวไมค์", 0, 1, cfg.VoiceThreshold, v => $"{v:P0}", SetVoiceThreshold));
 
         // มิเตอร์ไมค์: ระดับเสียง + เส้นเกณฑ์ + สถานะพูด
         var meter = new Grid { Height = 10, VerticalAlignment = VerticalAlignment.Center };
@@ -526,7 +508,7 @@ public partial class LauncherWindow
         tick.Tick += (_, _) => UpdateVoiceMeter(meter, tick, talkDot, talkText, level, mark);
         tick.Start();
 
-        vs.Children.Add(Level("เสียงคนอื่น", 0, 2, cfg.VoiceVolume, v => $"{v:P0}", SetVoiceVolume));
+        vs.Children.Add(SliderRow("เสียงคนอื่น", 0, 2, cfg.VoiceVolume, v => $"{v:P0}", SetVoiceVolume));
         vs.Children.Add(VoiceCheck("ลดเสียงรบกวนจากไมค์", cfg.VoiceDenoise, SetVoiceDenoise));
         page.Children.Add(Card(vs));
 
@@ -535,7 +517,7 @@ public partial class LauncherWindow
         ns.Children.Add(Check("แจ้งเตือนการฆ่าและเหตุการณ์ในเซิร์ฟ", cfg.KillFeed, SetKillFeed));
         ns.Children.Add(Check("แสดงรายชื่อปาร์ตี้บนจอ", cfg.ShowParty, SetShowParty));
         ns.Children.Add(Check("อ่านประกาศเซิร์ฟเป็นเสียง", cfg.AnnounceVoice, SetAnnounceVoice));
-        ns.Children.Add(Level("เสียงประกาศ", 0, 100, cfg.AnnounceVolume, v => $"{v:0}%", SetAnnounceVolume));
+        ns.Children.Add(SliderRow("เสียงประกาศ", 0, 100, cfg.AnnounceVolume, v => $"{v:0}%", SetAnnounceVolume));
         var test = new Button { Content = "▶  ทดสอบเสียงประกาศ", Style = (Style)FindResource("Pill"), HorizontalAlignment = HorizontalAlignment.Left };
         test.Click += (_, _) => TestAnnounce();
         ns.Children.Add(test);
@@ -596,22 +578,7 @@ public partial class LauncherWindow
         var list = all.Where(p => onlineSel == "" || p.role == onlineSel).OrderBy(p => p.name).ToList();
         if (list.Count == 0) st.Children.Add(T("ตอนนี้ยังไม่มีใครออนไลน์", 13, FontWeights.Normal, Soft));
         var wrap = new WrapPanel();
-        foreach (var (name, role) in list)
-        {
-            var inner = new StackPanel { Orientation = Orientation.Horizontal };
-            inner.Children.Add(Badge(role));
-            var label = T(name, 13.5, FontWeights.SemiBold);
-            label.Margin = new Thickness(8, 0, 0, 0);
-            label.VerticalAlignment = VerticalAlignment.Center;
-            inner.Children.Add(label);
-            wrap.Children.Add(new Border
-            {
-                CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Color.FromArgb(192, 255, 255, 255)),
-                Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 8, 8),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(220, 235, 255)), BorderThickness = new Thickness(1.5),
-                Child = inner,
-            });
-        }
+        foreach (var (name, role) in list) wrap.Children.Add(PlayerChip(name, role));
         st.Children.Add(wrap);
         st.Children.Add(RefreshButton("online", new Thickness(0, 4, 0, 0), Reload));
         return Card(st);
