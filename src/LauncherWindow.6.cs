@@ -310,5 +310,5 @@ public partial class LauncherWindow
     bool InFriendList(string list, string steam) =>
         friendData is { } data
         && data.TryGetProperty(list, out JsonElement items)
-        && items.EnumerateArray().Any(x => OStr(x, "steam") == steam);
+        && items.EnumerateArray().Any(x => SStr(x, "steam") == steam);
 }

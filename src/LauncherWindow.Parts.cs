@@ -34,12 +34,6 @@ public partial class LauncherWindow
     private static long I(JsonElement e, string key) =>
         e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : 0;
 
-    /// <summary>
-    /// String field, or "" when it is missing or not a JSON string.
-    /// </summary>
-    private static string OStr(JsonElement e, string key) =>
-        e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
     /// <summary>เปิดลิงก์ในเบราว์เซอร์หลักของเครื่อง</summary>
     private static void Launch(string url)
     {
