@@ -78,6 +78,7 @@ namespace SolriVan
                             if (!cfg().KillFeed) continue;
                             if (!Application.Current.Dispatcher.Invoke(inServer)) continue;
                             Application.Current.Dispatcher.BeginInvoke(() => toasts.Add(kind, text));
+                            if (cfg().KillFeedSound) Sounds.Play(kind);
                         }
                     }
                 }

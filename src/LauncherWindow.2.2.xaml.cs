@@ -30,19 +30,24 @@ public partial class LauncherWindow : Window
 
     private async Task LoadStorage(bool quiet = false)
     {
+        string raw = "";
         try
         {
             // A timeout past six seconds throws, so it lands in the catch and shows the fallback
             // notice.
             using var c = new HttpClient(); c.Timeout = TimeSpan.FromSeconds(6);
             using var resp = await c.GetAsync(StorageUrl("", -1));
+            raw = await resp.Content.ReadAsStringAsync();
             if (resp.IsSuccessStatusCode)
-                storage = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement.Clone();
+                storage = JsonDocument.Parse(raw).RootElement.Clone();
             else storage = null;
             if (!resp.IsSuccessStatusCode)
-                storageMsg = await resp.Content.ReadAsStringAsync();
+                storageMsg = raw;
         }
         catch { storage = null; storageMsg = "เชื่อมต่อเซิร์ฟไม่ได้"; }
+        // A quiet poll redraws only when the answer differs from what is drawn.
+        if (quiet && raw + storageMsg == storageDrawn) return;
+        storageDrawn = raw + storageMsg;
         if (current == "storage") Page.Content = StoragePage();
     }
 }

@@ -183,7 +183,7 @@ public partial class LauncherWindow : Window
         var b2 = new Button { Content = "🎨  ใช้สีนี้ในเกม", Style = (Style)FindResource("Pill"), IsEnabled = cooldown <= 0, Margin = new Thickness(0, 0, 8, 6) };
         b2.Click += async (_, _) => await ApplySkin();
         var b3 = new Button { Content = "↺  สีปัจจุบัน", Style = (Style)FindResource("Pill"), IsEnabled = !Previewing, Margin = new Thickness(0, 0, 8, 6) };
-        b3.Click += async (_, _) => await LoadSkin(false);
+        b3.Click += async (_, _) => await LoadSkin(false, true);
         row2.Children.Add(b1); row2.Children.Add(b2); row2.Children.Add(b3);
         right.Children.Add(row2);
 

@@ -271,7 +271,7 @@ public partial class LauncherWindow
         if (cfg.VoiceEnabled && cfg.VoiceMode == "push") KeyRow(VoiceClient.KeyLabel(cfg.VoiceKey), "กดค้างเพื่อพูด");
         KeyRow("Ctrl+F8", "ลากย้ายตำแหน่ง HUD");
         KeyRow("Ctrl+Shift+F8", "ปิดแอป");
-        keys.Children.Add(T("เปลี่ยนปุ่มเปิดแอป / HUD / แผนที่ ได้ที่ ตั้งค่า → หน้าต่างตั้งค่า · ปุ่มพูดเปลี่ยนได้ในหน้าตั้งค่า", 12, FontWeights.Normal, Soft));
+        keys.Children.Add(T("เปลี่ยนปุ่มแผนที่ได้ที่ ตั้งค่า → หน้าต่างตั้งค่า · ปุ่มพูดเปลี่ยนได้ในหน้าตั้งค่าหรือหน้าต่างตั้งค่า", 12, FontWeights.Normal, Soft));
         page.Children.Add(Card(keys));
 
         var menu = Section("🧭", "เมนูในแอป");
@@ -525,7 +525,7 @@ public partial class LauncherWindow
 
         // ---- บัญชี + ปุ่มลัด (หน้าต่างตั้งค่า) ----
         var acc = Section("⚙️", "บัญชีและปุ่มลัด");
-        acc.Children.Add(T("เข้าสู่ระบบ Steam, ปุ่มเปิดแอป / HUD / แผนที่ ตั้งได้ในหน้าต่างตั้งค่า", 12.5, FontWeights.Normal, Soft));
+        acc.Children.Add(T("เข้าสู่ระบบ Steam, ปุ่มแผนที่ และปุ่มพูด ตั้งได้ในหน้าต่างตั้งค่า", 12.5, FontWeights.Normal, Soft));
         var setup = new Button { Content = "⚙️  เปิดหน้าต่างตั้งค่า", Style = (Style)FindResource("PillPrimary"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
         // Rebuilt after the dialog closes so the page shows what was saved there.
         setup.Click += (_, _) => { openSetup(); Show(current); };

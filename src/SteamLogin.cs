@@ -30,11 +30,11 @@ public static class SteamLogin
         {
             using var probe = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
             // Any answer below 500, including 404, counts as the site being up. Only a 5xx, a
-            // network error or the 6-second timeout selects the direct OpenID flow. Cancellation
-            // is not caught and still propagates.
+            // network error or the 6-second timeout selects the direct OpenID flow. Only the
+            // caller's own cancellation propagates.
             siteUp = (await probe.GetAsync(Site + "/auth/steam/app", ct)).StatusCode < HttpStatusCode.InternalServerError;
         }
-        catch (Exception e) when (e is not OperationCanceledException) { siteUp = false; }
+        catch (Exception) when (!ct.IsCancellationRequested) { siteUp = false; }
 
         if (siteUp)
             return await SignInViaSite(server, ct);

@@ -2,12 +2,12 @@
 // answers the HTTP routes, the two server-sent-event streams and the UDP voice relay that the
 // desktop program uses, from a small in-memory state (State.cs) that the requests change, so the
 // program's code can run against 127.0.0.1. Top-ups are paid with real money on a web shop that
-// does not exist here: wallets start empty and only State.Credit fills them.
+// does not exist here: wallets start empty and nothing fills them.
 //
-//   dotnet run --project stubs/GameServer -- --urls http://127.0.0.1:8080 [--voice-port 7790] [--voice-host 127.0.0.1]
+//   dotnet run --project stubs/GameServer -- --urls http://127.0.0.1:8080 [--voice-port 7790] [--app SolriVan.exe]
 //
-// --voice-port 0 turns the voice relay off. A test can host it in-process:
-// StandIn.Build(args, state) and call the State methods (SignIn, Credit, Spawn, Kill, ...).
+// --voice-port 0 turns the voice relay off. --app names a published program: the installer and the
+// updater download it from /overlay/SolriVan.exe, and version.json gives its hash and file version.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -15,6 +15,8 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using AsmResolver.PE;
+using AsmResolver.PE.Win32Resources.Version;
 using GameServer;
 using Microsoft.AspNetCore.WebUtilities;
 
@@ -28,17 +30,16 @@ namespace GameServer
         public const string ShopPath = "/api/shop", StoragePath = "/api/storage", ReqBase = "/api";
         public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-        public static WebApplication Build(string[] args, State? state = null)
+        public static WebApplication Build(string[] args)
         {
-            var st = state ?? new State();
+            var st = new State();
             var b = WebApplication.CreateBuilder(args);
             b.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
-            b.Services.AddSingleton(st);
             int voicePort = b.Configuration.GetValue("voice-port", 7790);
-            var voiceHost = IPAddress.Parse(b.Configuration["voice-host"] ?? "127.0.0.1");
-            b.Services.AddHostedService(sp => new VoiceRelay(voicePort, voiceHost, sp.GetRequiredService<ILogger<VoiceRelay>>()));
+            b.Services.AddHostedService(sp => new VoiceRelay(voicePort, sp.GetRequiredService<ILogger<VoiceRelay>>()));
+            var exe = b.Configuration["app"] is { } path ? File.ReadAllBytes(path) : null;
             var app = b.Build();
-            Map(app, st);
+            Map(app, st, exe);
             return app;
         }
 
@@ -50,7 +51,7 @@ namespace GameServer
         static object SlotJson(Stored s) => new { id = s.Id, cls = s.D.Cls, growth = s.D.Growth, gender = s.D.Gender, gen = s.D.Gen, prime = s.D.Prime, mutations = s.D.Mutations, at = s.At };
         static readonly string[] Roles = ["player", "vip", "staff", "admin", "owner"];
 
-        static void Map(WebApplication app, State st)
+        static void Map(WebApplication app, State st, byte[]? exe)
         {
             // Runs f for the player behind the token (query "token", or "key"), under the state lock.
             IResult As(HttpContext c, Func<Player, IResult> f, string key = "token")
@@ -70,9 +71,13 @@ namespace GameServer
                 var g = st.InGame.ToList();
                 return J(new
                 {
-                    online = g.Count, max = 100, status = "online", name = "Stand-in server", discord = "https://discord.gg/EXAMPLE", website = "https://community.example",
+                    online = g.Count, max = 100, status = "online", discord = "https://discord.gg/EXAMPLE", website = "https://community.example",
                     news = st.News.ToList(),
                     species = g.GroupBy(p => p.Dino!.Cls).ToDictionary(x => x.Key, x => x.Count()),
+                    // the best Prime dinos in game: most Prime flags first, then growth
+                    primeTop = g.Where(p => p.Dino!.Prime.Contains('1')).OrderByDescending(p => p.Dino!.Prime.Count(ch => ch == '1'))
+                        .ThenByDescending(p => p.Dino!.Growth).Take(3)
+                        .Select(p => new { cls = p.Dino!.Cls, growth = p.Dino.Growth, look = LookOf(p), star = p.Avatar }).ToList(),
                 });
             }));
             app.MapGet("/api/ai", (HttpContext c) => As(c, _ => J(new { a = st.Ai.Select(a => new { c = a.Cls, x = a.X, y = a.Y }).ToList() }), "key"));
@@ -230,7 +235,6 @@ namespace GameServer
                     if (p.Dino is null) return Text("ต้องอยู่ในเกมก่อน", 400);
                     p.Dino.Hunger = p.Dino.Thirst = 1;
                 }
-                else if (gift.Name == "Fossil") p.Fossil += gift.Count;   // only codes a test added
                 else p.Bag[gift.Name] = p.Bag.GetValueOrDefault(gift.Name) + Math.Max(1, gift.Count);
                 p.UsedCodes.Add(code);
                 return Text($"x:{gift.Name}:{gift.Count}");
@@ -240,7 +244,7 @@ namespace GameServer
             app.MapGet("/api/skin", (HttpContext c) => As(c, p => J(SkinJson(p))));
             app.MapPost("/api/skin/{action}", (HttpContext c, string action) => As(c, p => SkinCall(st, c, p, action)));
             app.MapGet("/site/{file}", (string file) => Regex.IsMatch(file, @"^skin-[A-Za-z0-9_]+\.json$")
-                ? J(new { adult = 3, juvenileToAdult = 0.6, juvenile = 1, hatchling = 1, hatchlingToJuvenile = 0.25, uv = new { offset = new[] { 0.0, 0.0 }, scale = new[] { 1.0, 1.0 } } })
+                ? J(new { adult = 3, juvenileToAdult = 0.6, juvenile = true, hatchling = true, hatchlingToJuvenile = 0.25, uv = new { offset = new[] { 0.0, 0.0 }, scale = new[] { 1.0, 1.0 } } })
                 : Results.NotFound());
 
             // ---------------- friends, warp requests, trade
@@ -301,8 +305,17 @@ namespace GameServer
                 return Text("ok");
             });
 
-            // ---------------- 5. updates: names the running version (the program has no <Version>), so none is offered
-            app.MapGet("/overlay/version.json", () => J(new { version = "1.0.0.0", sha256 = "", display = "1.0.0" }));
+            // ---------------- 5. install and updates: the --app file, else the running version (the program
+            // has no <Version>), so no update is offered
+            if (exe is null)
+            {
+                app.MapGet("/overlay/version.json", () => J(new { version = "1.0.0.0", sha256 = "", display = "1.0.0" }));
+                return;
+            }
+            var ver = VersionInfoResource.FromDirectory(PEImage.FromBytes(exe).Resources!)!.FixedVersionInfo.FileVersion;
+            var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(exe)).ToLowerInvariant();
+            app.MapGet("/overlay/version.json", () => J(new { version = ver.ToString(), sha256 = sha, display = ver.ToString(3) }));
+            app.MapGet("/overlay/SolriVan.exe", () => Results.Bytes(exe, "application/octet-stream"));
         }
 
         static async Task Sse(HttpContext c, Func<string?> next, int everyMs)
@@ -523,15 +536,15 @@ namespace GameServer
             long now = State.Now;
             var d = new Dictionary<string, object?>
             {
-                ["admin"] = State.Admin(p), ["rgb"] = State.Vip(p), ["vip"] = p.Role == "vip",
-                ["cooldownMs"] = Math.Max(0, p.SkinCooldownUntil - now), ["previewMs"] = Math.Max(0, p.PreviewUntil - now), ["saved"] = p.SkinSaved,
+                ["admin"] = State.Admin(p), ["rgb"] = State.Vip(p),
+                ["cooldownMs"] = Math.Max(0, p.SkinCooldownUntil - now), ["previewMs"] = Math.Max(0, p.PreviewUntil - now),
             };
             if (p.Rainbow != null) d["rainbow"] = p.Rainbow;
             if (p.Job != null) d["job"] = new { id = p.Job.Id, state = p.Job.State, msg = p.Job.Msg };
             if (p.Dino is { } x)
             {
                 d["cls"] = x.Cls; d["palette"] = State.Palette; d["colors"] = new Dictionary<string, string>(x.Colors); d["body"] = x.Body.ToString(CultureInfo.InvariantCulture);
-                d["pattern"] = x.Pattern; d["female"] = x.Gender == "Female"; d["growth"] = x.Growth; d["locked"] = Array.Empty<string>();
+                d["pattern"] = x.Pattern; d["female"] = x.Gender == "Female"; d["growth"] = x.Growth;
             }
             return d;
         }
@@ -540,7 +553,7 @@ namespace GameServer
         {
             long now = State.Now;
             string Job(string msg) { p.Job = new SkinJob(st.NextId().ToString(CultureInfo.InvariantCulture), "done", msg); return "ok:" + p.Job.Id; }
-            if (action is "forget") { p.SkinSaved = false; return Text("ok"); }
+            if (action is "forget") return Text("ok");
             if (action is "rainbow")
             {
                 if (!State.Admin(p)) return Text("เฉพาะแอดมิน", 403);
@@ -550,9 +563,9 @@ namespace GameServer
                 p.Rainbow = parts + "|" + (period == "" ? "6" : period) + (style != "" ? "|" + style : "");
                 return Text("ok");
             }
-            if (action is not ("set" or "preview" or "reset" or "cancel")) return Text("ไม่รู้จักคำสั่ง", 404);
+            if (action is not ("set" or "preview" or "reset")) return Text("ไม่รู้จักคำสั่ง", 404);
             if (p.Dino is not { } d) return Text("ยังไม่เจอไดโนของคุณในเกม เกิดในเกมก่อน", 400);
-            if (action is "reset" or "cancel") { p.PreviewUntil = 0; return Text(Job("กลับเป็นสีเดิมแล้ว")); }
+            if (action is "reset") { p.PreviewUntil = 0; return Text(Job("กลับเป็นสีเดิมแล้ว")); }
             var colors = new Dictionary<string, string>(); int? pattern = null;
             foreach (var e in Q(c, "colors").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
@@ -568,7 +581,7 @@ namespace GameServer
             if (p.SkinCooldownUntil > now) return Text($"ติดคูลดาวน์อีก {(p.SkinCooldownUntil - now + 59_999) / 60_000} นาที", 429);
             foreach (var kv in colors) d.Colors[kv.Key] = kv.Value;
             if (pattern is int pt) d.Pattern = pt;
-            p.SkinSaved = true; p.PreviewUntil = 0;
+            p.PreviewUntil = 0;
             p.SkinCooldownUntil = now + (State.Admin(p) ? 0 : State.Vip(p) ? 15 : 30) * 60_000L;
             return Text(Job("✓ เปลี่ยนสีในเกมแล้ว"));
         }
@@ -703,7 +716,7 @@ namespace GameServer
     /// UDP voice relay: hello [1][steam 17][key] gets [0x81][1 if the key is well-formed]; each
     /// voice frame [2][seq u16][opus] goes to every other connected client as
     /// [0x82][talker u32][seq u16][level][pan][0][opus]; ping [3] gets [0x83].
-    public sealed class VoiceRelay(int port, IPAddress host, ILogger<VoiceRelay> log) : BackgroundService
+    public sealed class VoiceRelay(int port, ILogger<VoiceRelay> log) : BackgroundService
     {
         sealed class Peer { public uint Id; public DateTime Seen; }
 
@@ -711,10 +724,10 @@ namespace GameServer
         {
             if (port <= 0) return;
             UdpClient udp;
-            try { udp = new UdpClient(new IPEndPoint(host, port)); }
-            catch (SocketException e) { log.LogWarning("voice relay off: udp {Host}:{Port}: {Msg}", host, port, e.Message); return; }
+            try { udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port)); }
+            catch (SocketException e) { log.LogWarning("voice relay off: udp 127.0.0.1:{Port}: {Msg}", port, e.Message); return; }
             if (OperatingSystem.IsWindows()) udp.Client.IOControl(-1744830452 /* SIO_UDP_CONNRESET */, new byte[4], null);
-            log.LogInformation("voice relay on udp {Host}:{Port}", host, port);
+            log.LogInformation("voice relay on udp 127.0.0.1:{Port}", port);
             var peers = new Dictionary<IPEndPoint, Peer>();
             uint next = 1;
             using (udp)

@@ -1,6 +1,5 @@
 // In-memory state of the stand-in server. Everything lives in one object guarded by one lock
-// (Gate); the HTTP handlers lock it, and so does every public method here, so a test that hosts
-// the server in-process can call these methods directly (Credit is the only way to fill a wallet).
+// (Gate); the HTTP handlers lock it, and so does every public method here. Nothing fills a wallet.
 using System.Security.Cryptography;
 
 namespace GameServer;
@@ -37,13 +36,13 @@ public sealed class Player
     public string Steam = "", Name = "", Role = "player", FriendCode = "", Avatar = "";
     public bool Discord; public string? LinkCode;
     public Dino? Dino; public long LastSeen;
-    public long Fossil, Coupon;                       // wallet: starts empty, only State.Credit fills it
+    public long Fossil, Coupon;                       // wallet: starts empty, nothing fills it
     public Dictionary<string, int> Bag = new(), Sold = new(); public string SoldDay = "";
     public HashSet<string> Frames = new(), NameColors = new(), Kills = new();
     public string Frame = "", Color = "", Kill = ""; public long SupUntil;
     public int ReviveCards, ExtraSlots, Deposit = -1;
     public List<Death> Deaths = new(); public List<Stored> Storage = new();
-    public long SkinCooldownUntil, PreviewUntil; public bool SkinSaved; public string? Rainbow; public SkinJob? Job;
+    public long SkinCooldownUntil, PreviewUntil; public string? Rainbow; public SkinJob? Job;
     public HashSet<string> Friends = new(); public string? WarpFrom; public long WarpFromAt;
     public List<(long At, string? Text)> WarpPlan = new();
     public string? Party; public bool Leader;
@@ -96,10 +95,10 @@ public sealed class State
     public State()
     {
         var owner = Ensure(PrimaryOwner); owner.Name = "Owner"; owner.Role = "owner";
-        foreach (var (steam, name, cls, x, y) in new[] { ("76561190000000101", "Bot Rex", "Tyrannosaurus", 20000.0, 15000.0),
-                                                        ("76561190000000102", "Bot Trike", "Triceratops", -35000.0, 60000.0) })
+        foreach (var (steam, name, cls, x, y, prime) in new[] { ("76561190000000101", "Bot Rex", "Tyrannosaurus", 20000.0, 15000.0, "1111111111"),
+                                                               ("76561190000000102", "Bot Trike", "Triceratops", -35000.0, 60000.0, "1101100000") })
         {
-            var b = Ensure(steam); b.Name = name; b.Dino = NewDino(cls, x, y);
+            var b = Ensure(steam); b.Name = name; b.Dino = NewDino(cls, x, y); b.Dino.Prime = prime;
         }
     }
 
@@ -125,14 +124,13 @@ public sealed class State
 
     /// Issues a fresh session token (48 lowercase hex) for a Steam id. A player seen for the first
     /// time gets a name and a starter dino in game.
-    public string SignIn(string steam, string? name = null)
+    public string SignIn(string steam)
     {
         lock (Gate)
         {
             bool known = Players.TryGetValue(steam, out var p) && p.Name != "";
             p = Ensure(steam);
-            if (!known) { p.Name = name ?? "Player-" + steam[^4..]; p.Dino ??= NewDino("Triceratops", 10000, 10000); }
-            else if (name != null) p.Name = name;
+            if (!known) { p.Name = "Player-" + steam[^4..]; p.Dino ??= NewDino("Triceratops", 10000, 10000); }
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
             Tokens[token] = steam;
             return token;
@@ -144,21 +142,7 @@ public sealed class State
         lock (Gate) return WellFormed(token) && Tokens.TryGetValue(token!, out var s) ? Players[s] : null;
     }
 
-    /// The only way money enters a wallet (top-ups are paid on the web shop, which the stand-in does not have).
-    public void Credit(string steam, long fossil, long coupon = 0)
-    {
-        lock (Gate) { var p = Ensure(steam); p.Fossil += fossil; p.Coupon += coupon; }
-    }
-
-    public void SetRole(string steam, string role) { lock (Gate) Ensure(steam).Role = role; }
-    public void LinkDiscord(string steam, bool linked = true) { lock (Gate) Ensure(steam).Discord = linked; }
-    public void AddCode(string code, string name, int count) { lock (Gate) Codes[code.ToUpperInvariant()] = (name, count); }
     public void AddEvent(string kind, string text) { lock (Gate) Events.Add(new(NextId(), kind, text)); }
-
-    public void Spawn(string steam, string cls, double x = 0, double y = 0)
-    {
-        lock (Gate) { var p = Ensure(steam); Despawn(steam); p.Dino = NewDino(cls, x, y); }
-    }
 
     public void Despawn(string steam)
     {
@@ -168,26 +152,6 @@ public sealed class State
             if (p.Dino is { } d) { var life = (Now - d.SpawnedAt) / 1000; p.PlaySec += life; p.BestLifeSec = Math.Max(p.BestLifeSec, life); }
             p.Dino = null; p.LastSeen = Now;
         }
-    }
-
-    /// The player's dino dies (or is entombed): it becomes a revivable death.
-    public void Kill(string steam, bool entomb = false, string? killer = null)
-    {
-        lock (Gate)
-        {
-            var p = Ensure(steam);
-            if (p.Dino is not { } d) return;
-            var dead = d.Copy(); if (entomb) dead.Gen++;
-            p.Deaths.Add(new Death("d" + NextId(), dead, Now, entomb));
-            p.DeathCount++;
-            if (killer != null && Players.TryGetValue(killer, out var k)) { k.KillCount++; Events.Add(new(NextId(), "pvp", $"{k.Name} ล่า {p.Name} ({d.Cls})")); }
-            Despawn(steam);
-        }
-    }
-
-    public void SetParty(string party, params string[] steams)
-    {
-        lock (Gate) for (int i = 0; i < steams.Length; i++) { var p = Ensure(steams[i]); p.Party = party; p.Leader = i == 0; }
     }
 
     public int StorageLimit(Player p) => (p.Role switch { "owner" or "admin" => 30, "staff" or "vip" => 5, _ => 3 }) + p.ExtraSlots;

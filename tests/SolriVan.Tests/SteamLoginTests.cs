@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Web;
@@ -32,6 +33,28 @@ public class SteamLoginTests
         cts.Cancel();
         Assert.Null(await signIn);
         Assert.Empty(srv.Hits);
+    }
+
+    [Fact]
+    public async Task A_site_that_never_answers_leads_to_the_direct_flow()
+    {
+        File.Delete(Sandbox.BrowserLog);
+        // The outside addresses go through a proxy that takes the connection and says nothing.
+        var hang = new TcpListener(IPAddress.Loopback, 0);
+        hang.Start();
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)hang.LocalEndpoint).Port);
+        try
+        {
+            using var srv = new TestServer(_ => (200, ""));
+            using var cts = new CancellationTokenSource();
+            var signIn = SteamLogin.SignInToServer(srv.Url, cts.Token);
+            var url = await OpenedUrl();   // after the probe's 6 s timeout
+            Assert.Equal("https://steamcommunity.com/openid/login", url.GetLeftPart(UriPartial.Path));
+            cts.Cancel();
+            Assert.Null(await signIn);
+        }
+        finally { HttpClient.DefaultProxy = proxy; hang.Stop(); }
     }
 
     [Fact]
