@@ -20,7 +20,7 @@ internal static class AppConfig
     {
         // A missing or unparsable cache leaves root null, so every getter returns its fallback.
         // Clone keeps the element usable apart from the parsed document.
-        try { if (File.Exists(CachePath)) root = JsonDocument.Parse(File.ReadAllText(CachePath)).RootElement.Clone(); }
+        try { if (File.Exists(CachePath)) { using var doc = JsonDocument.Parse(File.ReadAllText(CachePath)); root = doc.RootElement.Clone(); } }
         catch { root = null; }
     }
 
@@ -34,7 +34,7 @@ internal static class AppConfig
             if (json == last) return;                     // unchanged → no repaint
             // Parsing comes before last and root are set, so malformed JSON jumps to the catch and
             // leaves both unchanged. The next Refresh then tries again.
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             last = json;
             root = doc.RootElement.Clone();
             // A failed cache write is ignored; the new config still applies in memory.
@@ -64,7 +64,7 @@ internal static class AppConfig
         => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? def : def;
     private static string[] Strs(JsonElement e, string key)
         => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Array
-            ? v.EnumerateArray().Select(x => x.GetString() ?? "").ToArray() : Array.Empty<string>();
+            ? v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").ToArray() : Array.Empty<string>();
 
     /// One text string (null when missing → caller falls back to its literal).
     public static string? Text(string key) => Get(key) is { ValueKind: JsonValueKind.String } e ? e.GetString() : null;
@@ -83,10 +83,11 @@ internal static class AppConfig
     /// texts.<key> = [[label,value],…]
     public static (string Label, string Value)[]? Pairs(string key, (string, string)[]? fallback)
     {
-        // Inner arrays with fewer than two items are skipped, and items past the second are
-        // ignored.
+        // Inner arrays with fewer than two items, or whose first two are not strings, are skipped,
+        // and items past the second are ignored.
         if (Get("texts", key) is not { ValueKind: JsonValueKind.Array } a) return fallback;
-        var v = a.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Array && x.GetArrayLength() >= 2)
+        var v = a.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Array && x.GetArrayLength() >= 2
+                     && x[0].ValueKind == JsonValueKind.String && x[1].ValueKind == JsonValueKind.String)
                  .Select(x => (x[0].GetString() ?? "", x[1].GetString() ?? "")).ToArray();
         return v.Length == 0 ? fallback : v;
     }

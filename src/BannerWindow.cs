@@ -68,14 +68,16 @@ public sealed class BannerWindow : Window
         var c = current;
         if (c is null) return;
         var fade = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.6));
-        // Hides only if no newer Present replaced current during the 0.6 s fade. Otherwise the new
-        // banner stays up.
-        fade.Completed += (_, _) => { if (ReferenceEquals(current, c)) { current = null; Hide(); } };
+        // Acts only if no newer Present replaced current during the 0.6 s fade. Otherwise the new
+        // banner stays up. Banners queued meanwhile show next; with none the window hides.
+        fade.Completed += (_, _) => { if (ReferenceEquals(current, c)) { current = null; if (!showing) Next(); } };
         c.BeginAnimation(OpacityProperty, fade);
     }
 
     private void Next()
     {
+        // A presented banner stays up until Dismiss, which then resumes the queue.
+        if (current is not null) { showing = false; return; }
         if (waiting.Count == 0) { showing = false; Hide(); return; }
         showing = true;
         var (title, text) = waiting.Dequeue();

@@ -79,7 +79,7 @@ public sealed class LiveFeed(Func<Settings> cfg)
                     if (line is null) break;
                     // Only "data: " lines carry state; the slice drops those six prefix
                     // characters, and other event-stream lines are ignored.
-                    if (line.StartsWith("data: ")) Changed?.Invoke(Parse(line[6..]));
+                    if (line.StartsWith("data: ") && Parse(line[6..]) is { } me) Changed?.Invoke(me);
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
@@ -93,11 +93,12 @@ public sealed class LiveFeed(Func<Settings> cfg)
 
     private static Me? Parse(string json)
     {
-        var root = JsonDocument.Parse(json).RootElement;
+        using var doc = JsonDocument.Parse(json);
+        var root = doc.RootElement;
         var me = root.GetProperty("me");
         // A missing deposit becomes -1, the same value Me and LiveState use by default.
         int deposit = root.TryGetProperty("deposit", out var d) ? d.GetInt32() : -1;
-        // A "me" that is not an object yields no snapshot.
+        // A "me" that is not an object yields no snapshot, and no event is raised.
         if (me.ValueKind != JsonValueKind.Object) return null;
         return new Me(
             me.GetProperty("name").GetString() ?? "", me.GetProperty("cls").GetString() ?? "", me.GetProperty("gender").GetString() ?? "",

@@ -298,13 +298,14 @@ public static class Installer
             try { File.Delete(f); } catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false); } catch { }
 
-        // The folders go after a short wait, from a hidden shell
+        // The folders go after a short wait, from a hidden shell. The last dialog comes first, so
+        // this exe has exited and let go of its file when the wait ends.
         var dataDirs = deleteData ? " & rmdir /s /q \"" + SettingsDir + "\"" : "";
         var cmd = "timeout /t 2 /nobreak >nul & rmdir /s /q \"" + InstallDir + "\"" + dataDirs;
 
+        Confirm.Info(null, "ถอนการติดตั้งเรียบร้อย", "ขอบคุณที่เล่นกับ ObdaLia", "👋");
+
         Process.Start(new ProcessStartInfo("cmd.exe", "/c " + cmd)
         { CreateNoWindow = true, UseShellExecute = false });
-
-        Confirm.Info(null, "ถอนการติดตั้งเรียบร้อย", "ขอบคุณที่เล่นกับ ObdaLia", "👋");
     }
 }

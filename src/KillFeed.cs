@@ -58,7 +58,8 @@ namespace SolriVan
                         // Only server-sent-event data lines are handled; each payload after "data:
                         // " is a JSON array of events.
                         if (!line.StartsWith("data: ")) continue;
-                        foreach (var e in JsonDocument.Parse(line.Substring(6)).RootElement.EnumerateArray())
+                        using var doc = JsonDocument.Parse(line.Substring(6));
+                        foreach (var e in doc.RootElement.EnumerateArray())
                         {
                             var kind = e.GetProperty("kind").GetString() ?? "natural";
                             var text = e.GetProperty("text").GetString() ?? "";

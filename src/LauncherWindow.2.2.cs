@@ -25,8 +25,10 @@ public partial class LauncherWindow
                         ? $"\"{m.Groups[1].Value}\":{(v <= 0 ? -1 : m.Groups[1].Value == "cooldownMs" ? v / 60000 : 1)}"
                         : m.Value);
                 // While polling, an unchanged normalised body or a busy skin leaves state alone;
-                // cooldowns count in whole minutes, so 125000 and 121000 ms both compare as 2.
-                if (poll && skin.HasValue && (norm == skinRaw || SkinBusy())) return;
+                // cooldowns count in whole minutes, so 125000 and 121000 ms both compare as 2. A
+                // job pending over 90 seconds still goes on to the timeout below.
+                var jobLate = skinJobId != null && DateTime.UtcNow - skinJobAt > TimeSpan.FromSeconds(90);
+                if (poll && skin.HasValue && ((norm == skinRaw && !jobLate) || SkinBusy())) return;
                 skinRaw = norm;
                 skin = JsonDocument.Parse(raw).RootElement.Clone();
                 var s = skin.Value;

@@ -86,7 +86,9 @@ public partial class LauncherWindow
             var body = await roleHttp.GetStringAsync(cfg.Server.TrimEnd('/') + "/api/online");
             onlineList = JsonDocument.Parse(body).RootElement.Clone();
         }
-        catch { onlineList = null; }
+        // A failed fetch leaves the page as drawn, so the card does not refetch at once; the next
+        // build of the server page tries again.
+        catch { onlineList = null; return; }
         // Redraw only if the server page is still the one on screen when the fetch completes.
         if (current == "server") Page.Content = ServerPage();
     }
@@ -145,7 +147,8 @@ public partial class LauncherWindow
             Child = new TextBlock { Text = name.Length > 0 ? name[..1].ToUpperInvariant() : "?", FontSize = size * 0.42,
                 FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
         });
-        if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        // Only web addresses load; a file or share path from another player is not opened.
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
         {
             try
             {

@@ -298,10 +298,10 @@ public partial class LauncherWindow : Window
     private void FitScreen()
     {
         var wa = SystemParameters.WorkArea;
-        // On a small screen the minimum drops below the work area. A 700-wide work area gives
-        // MinWidth 680.
-        MinWidth = Math.Min(720, wa.Width - 20);
-        MinHeight = Math.Min(500, wa.Height - 20);
+        // On a small screen the minimum drops to the 96% cap below. A 700-wide work area gives
+        // MinWidth 672.
+        MinWidth = Math.Min(720, wa.Width * 0.96);
+        MinHeight = Math.Min(500, wa.Height * 0.96);
         // A saved size of zero or less means none was saved, so the XAML size is kept.
         var w = cfg.LauncherW > 0 ? cfg.LauncherW : Width;
         var h = cfg.LauncherH > 0 ? cfg.LauncherH : Height;

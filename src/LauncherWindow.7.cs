@@ -12,7 +12,8 @@ public partial class LauncherWindow
             var res = await roleHttp.GetAsync(RoleUrl("/api/roles", ""));
             // Cloned so it outlives its document; a failed response leaves it null with the body
             // in roleMsg.
-            roleList = res.IsSuccessStatusCode ? JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement.Clone() : null;
+            using var doc = res.IsSuccessStatusCode ? JsonDocument.Parse(await res.Content.ReadAsStringAsync()) : null;
+            roleList = doc?.RootElement.Clone();
             if (!res.IsSuccessStatusCode) roleMsg = await res.Content.ReadAsStringAsync();
         }
         catch { roleMsg = "เชื่อมต่อเซิร์ฟไม่ได้"; }

@@ -273,10 +273,10 @@ public partial class LauncherWindow : Window
             void Find(DependencyObject d) { if (d is TextBlock tb && tb.Tag as string == "newsToggle") links.Add(tb); for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(d); i++) Find(System.Windows.Media.VisualTreeHelper.GetChild(d, i)); }
             Find(active);
             sb.Append($"links {links.Count}\n");
-            if (links.Count > 1) links[1].RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
+            if (links.Count > 0) links[0].RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
             // Toggling details changes the height, so the element is laid out again before it is
             // captured.
-            if (links.Count > 1) { active.UpdateLayout(); active.Measure(new Size(cw + 28, double.PositiveInfinity)); active.Arrange(new Rect(active.DesiredSize)); active.UpdateLayout(); shot(active, baseName + "-home-clicked.png"); }
+            if (links.Count > 0) { active.UpdateLayout(); active.Measure(new Size(cw + 28, double.PositiveInfinity)); active.Arrange(new Rect(active.DesiredSize)); active.UpdateLayout(); shot(active, baseName + "-home-clicked.png"); }
             // A completely new element tree, not an event on the control above.
             if (links.Count > 0) links[0].RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
             // The rebuilt row reads the state that the click on links[0] stored in newsOpen.

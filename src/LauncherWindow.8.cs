@@ -47,13 +47,14 @@ public partial class LauncherWindow : Window
             var left = until - DateTime.Now;
             // The remaining time is rounded up, so 0.2 s left still shows "1" and the button
             // unlocks only at zero.
-            if (left.TotalSeconds > 0) { b.Content = $"⏳ รออีก {Math.Ceiling(left.TotalSeconds):0} วิ"; b.IsEnabled = false; }
+            if (left.TotalSeconds > 0) { b.Content = $"⏳ รออีก {Math.Ceiling(left.TotalSeconds):0} วิ"; b.IsEnabled = false; timer.Start(); }
             else { b.Content = "↻ รีเฟรช"; b.IsEnabled = true; timer.Stop(); }
         }
         timer.Tick += (_, _) => Update();
         b.Loaded += (_, _) => { Update(); };
         // The timer stops when the button leaves the tree. Page rebuilds create new buttons, while
-        // the cooldown itself persists in refreshReady by key.
+        // the cooldown itself persists in refreshReady by key; a new button inside it starts its
+        // own timer.
         b.Unloaded += (_, _) => timer.Stop();
         b.Click += async (_, _) =>
         {

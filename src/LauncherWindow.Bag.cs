@@ -151,8 +151,8 @@ public partial class LauncherWindow
     }
 
     /// <summary>
-    /// Failures are swallowed and leave the previous revive value in place. The page is redrawn
-    /// either way.
+    /// Failures are swallowed and leave the previous revive value in place. Only a success
+    /// redraws the page, so a failure does not start the load again at once.
     /// </summary>
     async Task LoadReviveQuiet()
     {
@@ -160,10 +160,10 @@ public partial class LauncherWindow
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             var r = await http.GetAsync(ReviveUrl());
-            if (r.IsSuccessStatusCode)
-                revive = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.Clone();
+            if (!r.IsSuccessStatusCode) return;
+            revive = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.Clone();
         }
-        catch { }
+        catch { return; }
         if (current == "bag") Page.Content = BagPage();
     }
 }

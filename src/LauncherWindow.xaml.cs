@@ -295,7 +295,8 @@ public partial class LauncherWindow : Window
 
     static Brush? AvatarBrush(string url)
     {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
+        // Only web addresses load; a file or share path from another player is not opened.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)) return null;
         try
         {
             var img = new BitmapImage();

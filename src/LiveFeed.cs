@@ -57,7 +57,7 @@ public sealed class LiveFeed
                     string? w = null;
                     // A missing key or failed parse leaves w null, so a line without a warp counts
                     // as "no warp".
-                    if (line.Contains("\"warp\":")) { try { w = JsonDocument.Parse(line[6..]).RootElement.GetProperty("warp").GetString(); } catch { } }
+                    if (line.Contains("\"warp\":")) { try { using var wd = JsonDocument.Parse(line[6..]); w = wd.RootElement.GetProperty("warp").GetString(); } catch { } }
                     // Fires only when the value differs from the previous line's.
                     if (w != lastWarp) { lastWarp = w; Warp?.Invoke(w); }
                     // Parse here, off the UI thread
@@ -82,7 +82,8 @@ public sealed class LiveFeed
 
     static Me? Parse(string json)
     {
-        var root = JsonDocument.Parse(json).RootElement;
+        using var doc = JsonDocument.Parse(json);
+        var root = doc.RootElement;
         var me = root.GetProperty("me");
         // Missing vitals and coordinates read as 0.
         double v(string k) => me.TryGetProperty(k, out var e) ? e.GetDouble() : 0;

@@ -547,7 +547,7 @@ public partial class MainWindow : Window
         voice.Allowed = inServer;
         if (inServer)
         {
-            try { voice.Start(); } catch { }
+            try { voice.Start(); } catch (Exception ex) { Mode.Text = "เสียง: " + ex.Message; }
         }
         else voice.Stop();
         // The launcher opens when leaving only if the player has been in a server since launch,
@@ -741,7 +741,8 @@ public partial class MainWindow : Window
             fromLat = State.Lat; fromLng = State.Lng;                       // เริ่มจากตำแหน่งที่แสดงอยู่ ไม่ใช่จากเป้าเดิม
             toLat = lat; toLng = lng;
         }
-        else return;
+        // An unchanged sample still reaches the stopped check below while the dot is moving.
+        else if (!State.Moving) return;
         sampleT = t;
 
         // Without camera data, facing comes from movement. The arrow turns only after the player

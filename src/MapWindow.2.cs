@@ -167,8 +167,12 @@ public partial class MapWindow : Window
         // Falls back to the game's main window when no window was captured or the captured one
         // belongs to this process. Nothing is focused if neither is found.
         if (prev == IntPtr.Zero || (GetWindowThreadProcessId(prev, out uint pid) != 0 && pid == Environment.ProcessId))
-            prev = Process.GetProcesses().Where(p => p.ProcessName.StartsWith("TheIsle", StringComparison.OrdinalIgnoreCase))
+        {
+            var procs = Process.GetProcesses();
+            prev = procs.Where(p => p.ProcessName.StartsWith("TheIsle", StringComparison.OrdinalIgnoreCase))
                 .Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
+            foreach (var p in procs) p.Dispose();
+        }
         if (prev != IntPtr.Zero) SetForegroundWindow(prev);
     }
 

@@ -70,7 +70,8 @@ public partial class MapWindow : Window
             isAdmin = true;
             // Both collections are cleared only after a good response, so a failed poll leaves the
             // previous positions on screen.
-            var j = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+            using var jd = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
+            var j = jd.RootElement;
             AdminMarks.Marks.Clear();
             adminSteam.Clear();
             foreach (var p in j.GetProperty("players").EnumerateArray())
@@ -209,7 +210,8 @@ public partial class MapWindow : Window
         try
         {
             var json = await adminHttp.GetStringAsync($"{cfg.Server.TrimEnd('/')}/api/events/live");
-            var e = JsonDocument.Parse(json).RootElement;
+            using var ed = JsonDocument.Parse(json);
+            var e = ed.RootElement;
             // Cleared only after the request and parse succeed, so a failed poll keeps the
             // previous markers.
             EventMarks.Marks.Clear();

@@ -311,10 +311,14 @@ public partial class MapWindow : Window
         // to this process". In both cases focus goes to the first game process that has a main
         // window. When none is found, back stays 0 and focus is left alone.
         if (back == 0 || GetWindowThreadProcessId(back, out uint pid) != 0 && pid == (uint)Environment.ProcessId)
-            back = Process.GetProcesses()
+        {
+            var procs = Process.GetProcesses();
+            back = procs
                 .Where(p => p.ProcessName.StartsWith("TheIsle", StringComparison.OrdinalIgnoreCase))
                 .Select(p => p.MainWindowHandle)
                 .FirstOrDefault(h => h != 0);
+            foreach (var p in procs) p.Dispose();
+        }
         if (back != 0) SetForegroundWindow(back);
     }
 

@@ -34,7 +34,7 @@ public sealed class PartyWindow : Window
     private readonly Border card;
     private nint hwnd;
     private bool moving, placed;
-    private string lastKey = "";
+    private string? lastKey; // null until the first update, which always renders
 
     public PartyWindow(Settings cfg)
     {

@@ -223,7 +223,8 @@ public sealed class PartyWindow : Window
         if (string.IsNullOrEmpty(url)) return null;
         if (avatars.TryGetValue(url, out var hit)) return hit;
         Brush? brush = null;
-        if (Uri.TryCreate(url, UriKind.Absolute, out var uri)) try
+        // Only web addresses load; a file or share path from another player is not opened.
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)) try
         {
             var b = new System.Windows.Media.Imaging.BitmapImage();
             // Decoded at 64 px wide, about twice the 30 px avatar.

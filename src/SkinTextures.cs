@@ -76,7 +76,8 @@ internal static class SkinTextures
         if (b == null) return null;
         try
         {
-            var r = JsonDocument.Parse(b).RootElement;
+            using var doc = JsonDocument.Parse(b);
+            var r = doc.RootElement;
             double[] xj(string k, JsonElement uv) => uv.GetProperty(k).EnumerateArray().Select(e => e.GetDouble()).ToArray();
             var uv = r.GetProperty("uv");
             return new(xj("offset", uv), xj("scale", uv),

@@ -173,8 +173,9 @@ public static class SteamLogin
             {
                 var res = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/ui/" + name));
                 if (res == null) return "";
+                using var stream = res.Stream;
                 using var ms = new System.IO.MemoryStream();
-                res.Stream.CopyTo(ms);
+                stream.CopyTo(ms);
                 return $"data:{type};base64,{Convert.ToBase64String(ms.ToArray())}";
             }
             catch { return ""; }

@@ -85,15 +85,24 @@ public static class Updater
         var exe = ExePath;
         var ok = exe + ".new";
         var old = exe + ".old";
-        await File.WriteAllBytesAsync(ok, bytes);
-        try { File.Delete(old); } catch { }
-        File.Move(exe, old);
-        File.Move(ok, exe);
-        Process.Start(new ProcessStartInfo(exe, quiet ? "--updated --quiet" : "--updated")
+        try
         {
-            UseShellExecute = false,
-            WorkingDirectory = Path.GetDirectoryName(exe)!,
-        });
+            await File.WriteAllBytesAsync(ok, bytes);
+            try { File.Delete(old); } catch { }
+            File.Move(exe, old);
+            File.Move(ok, exe);
+            Process.Start(new ProcessStartInfo(exe, quiet ? "--updated --quiet" : "--updated")
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(exe)!,
+            });
+        }
+        catch
+        {
+            // A locked or read-only program folder: the splash must not keep announcing the start.
+            splash?.Close();
+            throw;
+        }
         return meta.TryGetProperty("notes", out var nEl) ? nEl.GetString() ?? "" : "";
     }
 }

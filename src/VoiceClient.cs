@@ -117,8 +117,9 @@ public sealed class VoiceClient : IDisposable
         // Runs every second; KeepAlive throttles its own sends.
         _ = Task.Run(async () => { while (!t.IsCancellationRequested) { try { KeepAlive(); } catch { } try { await Task.Delay(1000, t); } catch { break; } } });
         // Polls talk state every 25 ms so it also drops when mic samples stop; in auto mode, no
-        // samples for 400 ms counts as silence.
-        _ = Task.Run(async () => { while (!t.IsCancellationRequested) { try { var s = cfg(); bool silent = (DateTime.UtcNow - lastSamples).TotalMilliseconds > 400; bool h = s.VoiceMode == "auto" ? !silent && (DateTime.UtcNow - lastLoud).TotalMilliseconds < 400 : KeyDown(); if (h != Talking) SetState(Connected, h); } catch { } try { await Task.Delay(25, t); } catch { break; } } });
+        // samples for 400 ms counts as silence, and speech holds as long as the sample path holds it.
+        _ = Task.Run(async () => { while (!t.IsCancellationRequested) { try { var s = cfg(); bool silent = (DateTime.UtcNow - lastSamples).TotalMilliseconds > 400; bool h = s.VoiceMode == "auto" ? !silent && (DateTime.UtcNow - lastLoud).TotalMilliseconds < (s.VoiceDenoise ? 700 : 400) : KeyDown(); if (h != Talking) SetState(Connected, h); } catch { } try { await Task.Delay(25, t); } catch { break; } } });
+        encoder?.Dispose(); // the last run's; Stop above has already stopped its capture
         encoder = OpusCodecFactory.CreateEncoder(Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         // In-band FEC lets the receiver rebuild one lost frame from the next packet.
         encoder.Bitrate = 32_000; encoder.UseInbandFEC = true; encoder.PacketLossPercent = 10;
@@ -224,11 +225,16 @@ public sealed class VoiceClient : IDisposable
                     // Byte 7 is the sender's level: 255 with VoiceVolume 1.0 gives 1.6.
                     double vol = d[7] / 255.0 * cfg().VoiceVolume * Boost;
                     double pan = (sbyte)d[8] / 100.0;
-                    if (!voices.TryGetValue(id, out talker))
+                    // Under the lock Stop clears with; a stopped run adds no talker to the next mixer.
+                    lock (voices)
                     {
-                        talker = new Talker();
-                        voices[id] = talker;
-                        mixer.AddMixerInput(talker);
+                        if (ct.IsCancellationRequested) break;
+                        if (!voices.TryGetValue(id, out talker))
+                        {
+                            talker = new Talker();
+                            voices[id] = talker;
+                            mixer.AddMixerInput(talker);
+                        }
                     }
                     // Constant-power pan scaled by about √2: pan 0 gives cos and sin of 0.707, so
                     // each side is about vol; pan -1 sends vol × 1.41 left and nothing right.
@@ -272,7 +278,7 @@ public sealed class VoiceClient : IDisposable
                     catch { continue; }
                     Play(count);
                     talker.Trim();
-                    DropQuietTalkers();
+                    lock (voices) DropQuietTalkers();
                     break;
                 case 0x83:
                     break;
@@ -306,7 +312,11 @@ public sealed class VoiceClient : IDisposable
         micOut = null;
         speaker?.Dispose(); speaker = null;
         udp?.Dispose(); udp = null;
-        voices.Clear();
+        lock (voices)
+        {
+            foreach (var t in voices.Values) try { t.Decoder.Dispose(); } catch { }
+            voices.Clear();
+        }
         App.UiState.TryRemove("talkers", out _);
         SetState(false, false);
     }
