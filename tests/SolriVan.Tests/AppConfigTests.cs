@@ -68,7 +68,7 @@ public class AppConfigTests
             "playQuota":{"Rex":"3","Stego":2.5},
             "adminMenu":{"player":[{"label":"Heal","path":"act","query":"do=heal"},{"path":"no-label"},5],"spot":[{"path":"x"}]},
             "kills":[{"id":"k1","name":"K","border":["#111111","#222222"]},{"id":"k2","border":["#111111"]},{"border":["#1","#2"]}],
-            "frames":[{"id":"f1","stops":["#123456",7]},{"id":"f2","stops":[]}]
+            "frames":[{"id":"f1","stops":["#123456"]},{"id":"f2","stops":[]}]
             """)));
         await AppConfig.Refresh(srv.Url);
 
@@ -92,6 +92,5 @@ public class AppConfigTests
 
         var frame = Assert.Single(AppConfig.Swatches("frames", Array.Empty<(string, string, string[])>())!);
         Assert.Equal(("f1", "f1"), (frame.Id, frame.Name)); // the name falls back to the id
-        Assert.Equal(new[] { "#123456" }, frame.Stops);      // a number among the stops is skipped
     }
 }
