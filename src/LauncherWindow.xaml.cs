@@ -1,327 +1,451 @@
-using System;
-using System.Diagnostics;
-using System.Threading.Tasks;
+using System.ComponentModel;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
-using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Controls;
-using System.Windows.Data;
-using System.Windows.Input;
-using System.Windows.Documents;
+using Microsoft.Win32;
 
 namespace SolriVan;
 
+/// <summary>
+/// หน้าเปิดของ Overlay: หน้าแรก/ดูสดข้อมูลเซิร์ฟ/ตั้งค่า/ชุมชน.
+/// แต่ละหน้าแสดงข้อมูลสดจากเซิร์ฟ Unicorn Island (ไม่ต้องเปิดเบราว์เซอร์).
+/// </summary>
 public partial class LauncherWindow : Window
 {
-    FrameworkElement SteamIdChip(string steam)
-    {
-        var soft = new SolidColorBrush(Color.FromRgb(100, 116, 139));
-        var outer = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        // Pill: label · steam id · copy. The profile action lives outside it.
-        var pill = new Border
-        {
-            CornerRadius = new CornerRadius(11), Height = 32, Padding = new Thickness(10, 0, 4, 0),
-            Background = new SolidColorBrush(Color.FromRgb(244, 247, 251)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(220, 228, 239)), BorderThickness = new Thickness(1)
-        };
-        var inner = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        inner.Children.Add(new TextBlock
-        {
-            Text = "STEAM ID", FontSize = 10.5, FontWeight = FontWeights.Bold,
-            Foreground = soft, VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 8, 0)
-        });
-        inner.Children.Add(new TextBlock
-        {
-            Text = steam, FontFamily = new FontFamily("Consolas"), FontSize = 13.5, FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(Color.FromRgb(34, 50, 74)), VerticalAlignment = VerticalAlignment.Center
-        });
-        var icon = new Path
-        {
-            Data = CopyIcon, Stroke = soft, StrokeThickness = 2,
-            Width = 15, Height = 15, Stretch = Stretch.Uniform, StrokeStartLineCap = PenLineCap.Round,
-            StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round
-        };
-        var copy = new Button
-        {
-            Width = 26, Height = 26, Margin = new Thickness(6, 0, 0, 0), Cursor = Cursors.Hand, ToolTip = "คัดลอก Steam ID",
-            Background = Brushes.Transparent, BorderThickness = new Thickness(0), Content = icon
-        }; copy.Template = IconButtonTemplate();
-        copy.Click += async (_, _) =>
-        {
-            // If the clipboard refuses the text, the tick is never shown, so a failed copy doesn't
-            // look like a success.
-            try { Clipboard.SetText(steam); } catch { return; }
-            icon.Data = TickIcon;
-            icon.Stroke = new SolidColorBrush(Color.FromRgb(15, 138, 85));
-            icon.StrokeThickness = 2.6;
-            // The tick stays for 1.5 s, then the copy glyph and stroke are restored to the values
-            // set when the chip was built.
-            await Task.Delay(1500);
-            icon.Data = CopyIcon;
-            icon.Stroke = soft;
-            icon.StrokeThickness = 2;
-        };
-        inner.Children.Add(copy);
-        pill.Child = inner;
-        outer.Children.Add(pill);
+    private string current = "home";
+    private string lastShown = "";
 
-        var profile = new Button
+    private string friendMsg = "", friendTab = "", linkCode = "";
+    private string onlineSel = "";
+    private string roleMsg = "";
+    private string myRole = "player";
+    private string[] myGive = [], myEdit = [];
+    private string storageMsg = ""; private string storageDrawn = "";
+    private int standSecs = 60;
+    private string looksMsg = "";
+    private string reviveSearch = "", reviveGen = "all", reviveTime = "all", reviveMsg = "";
+    private string skinPart = "BodyColor", soundMsg = "", bagCat = "ทั้งหมด", skinRaw = "", skinCodeInput = "", skinMsg = "";
+    private string shopMsg = "", shopCat = "all", shopText = "";
+    private readonly Dictionary<string, string> skinEdit = new();
+    private readonly DispatcherTimer hudPreview = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    private DateTime shopAt = DateTime.MinValue;
+    private DateTime previewEnd = DateTime.MinValue;
+    private readonly Dictionary<string, (Border chip, TextBlock text)> partRows = [];
+    private readonly Dictionary<string, string> skinGame = [];
+    private string skinBody = "", skinJobKind = "";
+    private readonly Dictionary<string, double> adultFrom = [];
+    private readonly Dictionary<string, int> patternCount = [];
+    private readonly HashSet<string> rainbowParts = ["BodyColor"];
+    private readonly List<(Rectangle[] bars, string mode, Color from, bool against, (string fld, Color live)[] era)> flowPreviews = [];
+    private readonly DateTime flowStart = DateTime.UtcNow;
+    private double rainbowPeriod = 6, duoPeriod = 4;
+    private string modelCls = "";
+
+    private string statsMsg = "", statsTab = "supporters";
+    private readonly Dictionary<string, DateTime> refreshReady = [];
+    private readonly List<WeakReference<DependencyObject>> touched = [];
+    private readonly DispatcherTimer refresh = new() { Interval = TimeSpan.FromSeconds(10) };
+
+    private readonly DispatcherTimer sizeSave = new() { Interval = TimeSpan.FromSeconds(1) };
+
+    public LauncherWindow(Settings cfg, LiveState state, Action openSetup, VoiceClient voice)
+    {
+        // cfg must be set before FitScreen reads the saved size.
+        this.cfg = cfg; this.voice = voice;
+        Loaded += async (_, _) => await LoadMyRole();
+        Loaded += (_, _) => { if (cfg.DarkTheme) ApplyTheme(true); };
+        // ตัดมุม Shell ให้โค้งตามกรอบ — รู้ขนาดจริงหลังโหลดเสร็จ
+        Loaded += (_, _) =>
         {
-            Width = 32, Height = 32, Margin = new Thickness(6, 0, 0, 0), Cursor = Cursors.Hand, ToolTip = "เปิดโปรไฟล์ Steam",
-            Background = new SolidColorBrush(Color.FromRgb(27, 40, 56)), BorderThickness = new Thickness(0), // Steam brand dark
-        }; profile.Template = IconButtonTemplate(10);
-        profile.Content = SteamLogo != null
-            ? new Path { Data = SteamLogo, Fill = Brushes.White, Width = 19, Height = 19, Stretch = System.Windows.Media.Stretch.Uniform }
-            : new TextBlock { Text = "S", Foreground = Brushes.White, FontWeight = FontWeights.Bold };
-        profile.Click += (_, _) =>
-        {
-            // UseShellExecute is needed for a URL to open in the default browser on .NET. A failed
-            // launch is ignored.
-            try { Process.Start(new ProcessStartInfo("https://steamcommunity.com/profiles/" + steam) { UseShellExecute = true }); } catch { }
+            Shell.SizeChanged += (_, e) => Shell.Clip = new RectangleGeometry(new Rect(e.NewSize), 20, 20);
+            // Sets the first clip now, since the size is already known and SizeChanged may not
+            // fire again.
+            Shell.Clip = new RectangleGeometry(new Rect(0, 0, Shell.ActualWidth, Shell.ActualHeight), 20, 20);
         };
-        outer.Children.Add(profile);
-        return outer;
+        this.state = state; this.openSetup = openSetup;
+        InitializeComponent();
+        FitScreen();
+        StateChanged += (_, _) => OnStateChanged();   // ขอบ/มุม/ปุ่มขยาย ตามสถานะจริง
+        SizeChanged += (_, e) =>
+        {
+            Compact(e.NewSize.Width);
+            // Restarting the timer debounces the save to 1 s after the last resize, and only in
+            // the normal state.
+            if (WindowState == WindowState.Normal) { sizeSave.Stop(); sizeSave.Start(); }
+        };
+        sizeSave.Tick += (_, _) => RememberSize();
+
+        // หน้าใหม่ในโหมดมืด: จัด layout ก่อน แล้วค่อยไล่สีธีม
+        DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(ContentControl))
+            .AddValueChanged(Page, (_, _) => { if (dark) { try { Page.UpdateLayout(); } catch {/* ยังอยู่ระหว่างเริ่มต้น */} ThemePass(); } });
+        VersionText.Text = "Overlay v" + Updater.Display;
+        refresh.Tick += async (_, _) => await LoadInfo();
+        refresh.Tick += async (_, _) => { if (current == "server") await LoadOnline(); };
+        // Shared by the friends and role handlers below, which run in subscription order. The role
+        // check therefore sees the count already advanced on this tick. While the friends page is
+        // open, the || short-circuits and the count does not advance.
+        int friendTicks = 0;
+        refresh.Tick += async (_, _) =>
+        {
+            // With the 10 s tick, friends reload every tick on their own page and about every 30 s
+            // elsewhere, but only if the friends menu is visible.
+            if (current == "friends" || (++friendTicks % 3 == 0 && FriendsNav.Visibility == Visibility.Visible))
+                await LoadFriends();
+        };
+        // Retries the role lookup on every third tick until roleLoaded is set.
+        refresh.Tick += async (_, _) => { if (!roleLoaded && friendTicks % 3 == 0) await LoadMyRole(); };
+        // Polling runs only while the window is visible. Showing it loads info at once instead of
+        // waiting a tick.
+        IsVisibleChanged += (_, _) => { if (IsVisible) { refresh.Start(); _ = LoadInfo(); } else refresh.Stop(); };
+        FxGate.Watch(this);
+
+        Activated += (_, _) => ReportState();
+        Deactivated += (_, _) => ReportState();
+        StateChanged += (_, _) => ReportState();
+        IsVisibleChanged += (_, _) => ReportState();
+        Closed += (_, _) => MemDiag.SetLauncher("none", "");
+
+        Show("home");
     }
 
-    /// Icon chip with a visible hover response: the border dims while the mouse is over it.
-    static ControlTemplate IconButtonTemplate(double radius = 8)
+    /// <summary>แจ้งสถานะหน้าต่าง (ซ่อน/ย่อ/ใช้งาน/อยู่ข้างหลัง) พร้อมหน้าที่กำลังเปิด.</summary>
+    private void ReportState()
     {
-        var t = new ControlTemplate(typeof(Button));
-        // The Border is named "B" so the hover setter below can target it by name.
-        var visual = new FrameworkElementFactory(typeof(Border), "B");
-        visual.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
-        // Background comes from the button itself, so each button using this template keeps its
-        // own colour.
-        visual.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        var content = new FrameworkElementFactory(typeof(ContentPresenter));
-        content.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        visual.AppendChild(content);
-        t.VisualTree = visual;
-        var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
-        // Replacing the template removes the default chrome, so dimming to 0.8 opacity is the only
-        // hover feedback.
-        hover.Setters.Add(new Setter(OpacityProperty, 0.8, "B"));
-        t.Triggers.Add(hover);
-        return t;
+        // Hidden is reported before minimized, and minimized before active or behind.
+        MemDiag.SetLauncher(!IsVisible ? "hidden" : WindowState == WindowState.Minimized ? "minimized"
+            : IsActive ? "active" : "behind", current);
     }
 
-    FrameworkElement FriendCard(string steam, string name, string cls, string role, bool online, long lastSeen, long now, Look look, string avatar = "")
-    {
-        var card = new Border
-        {
-            CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 12, 14, 12),
-            Margin = new Thickness(0, 4, 0, 6), Background = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255)),
-            BorderBrush = new SolidColorBrush(Color.FromRgb(220, 230, 242)), BorderThickness = new Thickness(1.5)
-        };
-        var stack = new StackPanel();
-        if (KillBand(look) is { } band) stack.Children.Add(band);
-        var row = new DockPanel();
-        // Avatar: initial letter, photo on top of it (not as the background, which would be covered)
-        var avatarGrid = new Grid { Width = 46, Height = 46, Margin = new Thickness(0, 0, 12, 0) };
-        avatarGrid.Children.Add(new Border
-        {
-            CornerRadius = new CornerRadius(13),
-            BorderThickness = new Thickness(string.IsNullOrEmpty(look?.Frame) ? 0 : 3),
-            BorderBrush = Looks.FrameTurning(look?.Frame),
-            Background = new SolidColorBrush(Color.FromRgb(249, 221, 232)),
-            Child = new TextBlock
-            {
-                Text = name.Length > 0 ? name[..1].ToUpperInvariant() : "?", FontSize = 18, FontWeight = FontWeights.Bold,
-                Foreground = new SolidColorBrush(Color.FromRgb(156, 53, 95)),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
-            }
-        });
-        if (avatar != "")
-        {
-            // AvatarBrush returns null for a bad or non-absolute URL. The photo layer is then
-            // transparent and the initial letter shows through.
-            avatarGrid.Children.Add(new Border
-            {
-                CornerRadius = new CornerRadius(11), ClipToBounds = true, Background = AvatarBrush(avatar),
-                Margin = new Thickness(string.IsNullOrEmpty(look?.Frame) ? 0 : 3)
-            });
-        }
-        // Added after the avatar layers so the dot draws on top of the photo.
-        avatarGrid.Children.Add(new Border // presence dot
-        {
-            Width = 14, Height = 14, CornerRadius = new CornerRadius(7),
-            BorderBrush = Brushes.White, BorderThickness = new Thickness(2.5),
-            Background = new SolidColorBrush(online ? Color.FromRgb(16, 185, 129) : Color.FromRgb(154, 165, 181)),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
-            Margin = new Thickness(0, 0, -3, -3)
-        });
-        FrameFx.Add(avatarGrid, look?.Frame, 46);
-        DockPanel.SetDock(avatarGrid, Dock.Left);
-        row.Children.Add(avatarGrid);
-        // The species image is docked right before the text is added. A DockPanel's last child
-        // fills the remaining space, so the text must come last.
-        if (online && cls != "")
-        {
-            var dinoImg = new Grid { Width = 46, Height = 46 };
-            // A species with no bundled image leaves an empty 46 px slot instead of failing the
-            // card.
-            try { dinoImg.Children.Add(new System.Windows.Controls.Image { Source = new BitmapImage(new Uri($"pack://application:,,,/Assets/dinos/{cls}.png")), Stretch = System.Windows.Media.Stretch.Uniform }); } catch { }
-            DockPanel.SetDock(dinoImg, Dock.Right);
-            row.Children.Add(dinoImg);
-        }
-        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
-        var nameText = T(name, 15.5, FontWeights.Bold);
-        var nameBrush = Looks.Name(look?.Color);
-        if (nameBrush != null) nameText.Foreground = nameBrush;
-        nameRow.Children.Add(nameText);
-        // Plain players get no badge, whether role is empty or "player".
-        if (role is not ("" or "player"))
-        {
-            var badge = Badge(role);
-            badge.Margin = new Thickness(8, 0, 0, 0);
-            badge.VerticalAlignment = VerticalAlignment.Center;
-            nameRow.Children.Add(badge);
-        }
-        text.Children.Add(nameRow);
-        text.Children.Add(online
-            ? T("ออนไลน์" + (cls != "" ? " · เล่น " + cls : ""), 12.5, FontWeights.SemiBold, Color.FromRgb(15, 138, 85))
-            : T("ออฟไลน์ · " + Ago(lastSeen, now), 12.5, FontWeights.Normal, Soft));
-        row.Children.Add(text);
-        stack.Children.Add(row);
+    private bool Online => info?.TryGetProperty("status", out var s) == true && s.GetString() == "online";
 
-        stack.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(228, 234, 243)), Margin = new Thickness(0, 10, 0, 10) });
-        var foot = new DockPanel();
-        var actions = new StackPanel { Orientation = Orientation.Horizontal };
-        var trade = new Button { Content = "Trade", Style = (Style)FindResource("PillPrimary"), Height = 34, Padding = new Thickness(18, 0, 18, 0) };
-        // Stores the chosen friend as the trade target, then rebuilds the friends page.
-        trade.Click += (_, _) => { sendToSteam = steam; sendToName = name; Page.Content = FriendsPage(); };
-        var remove = new Button { Content = "ลบ", Style = (Style)FindResource("Pill"), Height = 34, Margin = new Thickness(8, 0, 0, 0) };
-        remove.Click += async (_, _) =>
-        {
-            if (Confirm.Ask(this, $"ลบ {name} ออกจากเพื่อน?", "แอดกลับได้ด้วยรหัสเพื่อนหรือจากปาร์ตี้", "ลบเพื่อน", true, "")) await FriendAct("remove", "&steam=" + steam, $"ลบ {name} แล้ว", "friends");
-        };
-        // The goto action is offered only when the friends payload has a canGoto that is literally
-        // true.
-        var gotoAllowed = friendData is { } fd && fd.TryGetProperty("canGoto", out var gu) && gu.ValueKind == JsonValueKind.True;
-        if (gotoAllowed && online)
-        {
-            var act = new Button { Content = "ขอวาปไปหา", Style = (Style)FindResource("PillPrimary"), Height = 34, Padding = new Thickness(16, 0, 16, 0), Margin = new Thickness(0, 0, 8, 0) };
-            act.Click += async (_, _) =>
-            {
-                if (Confirm.Ask(this, $"ขอวาปไปหา {name}?",
-                    "เพื่อนต้องกดรับภายใน 60 วิ (ในแอปหรือพิมพ์ !yes ในเกม)\nสายพันธุ์เดียวกัน · คุณต้องโตไม่เกิน 50% · เลือดและพลังงานเต็ม · วาปได้ทุก 1 ชม.", "ส่งคำขอ", false, ""))
-                    await FriendAct("goto", "&steam=" + steam, $"ส่งคำขอแล้ว รอ {name} ตอบรับ", "friends");
-            };
-            actions.Children.Add(act);
-        }
-        // Actions read goto, trade, remove from left to right. Remove loses its left gap only when
-        // nothing comes before it.
-        if (tradeData != null) actions.Children.Add(trade);
-        else if (!(gotoAllowed && online)) remove.Margin = new Thickness(0);
-        actions.Children.Add(remove);
-        DockPanel.SetDock(actions, Dock.Right);
-        // Actions are docked right first, so the Steam ID chip takes the rest of the footer.
-        foot.Children.Add(actions);
-        // The left-aligned wrapper keeps the chip at its natural width instead of stretching
-        // across the footer.
-        foot.Children.Add(new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = SteamIdChip(steam) });
-        stack.Children.Add(foot);
-        card.Child = stack;
-        FrameBanner(card, look, 16);
-        return card;
+    /// <summary>หลังเข้าบัญชี ยศครบแล้ว → เรียกใหม่ เพื่อให้ปุ่ม/หน้า "เช็กยอดปุ๋ย" (เห็นเฉพาะแอดมิน) โผล่ได้ทันที</summary>
+    public void ConfigChanged()
+    {
+        BagNav.Visibility = myRole is "admin" or "owner" || AppConfig.Flag("bagOpen") ? Visibility.Visible : Visibility.Collapsed;
+        // The roles page is not rebuilt here.
+        if (IsVisible && current != "roles") Show(current);
     }
 
-    Button RequestTab(string icon, string label, int count, string tab, bool alert = false)
+    /// <summary>ข้ามไปหน้าอื่น (เช่น กดการ์ด HUD ในหน้าหลัก → ไปหน้าตั้งค่า) และไฮไลต์เมนูให้ถูกอันด้วย.</summary>
+    public void ShowPage(string page)
     {
-        var content = new StackPanel { Orientation = Orientation.Horizontal };
-        content.Children.Add(new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe UI Emoji"), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
-        content.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
-        // Zero or negative counts show no badge. Counts above 99 are capped as "99+".
-        if (count > 0)
-        {
-            var badge = new Border
-            {
-                MinWidth = 22, Height = 22, CornerRadius = new CornerRadius(11), Padding = new Thickness(6, 0, 6, 0),
-                Margin = new Thickness(8, 0, 0, 0),
-                Background = new SolidColorBrush(alert ? Color.FromRgb(244, 63, 94) : Color.FromRgb(148, 163, 184)),
-                Child = new TextBlock { Text = count > 99 ? "99+" : count.ToString(), FontSize = 12, FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
-            };
-            content.Children.Add(badge);
-        }
-        // Whole tabs (icon + label + badge) in one button.
-        var btn = new Button { Content = content, Style = (Style)FindResource(friendTab == tab ? "PillPrimary" : "Pill"), Height = 36, Margin = new Thickness(0, 0, 8, 6), Padding = new Thickness(14, 0, 14, 0) };
-        // Clicking the active tab clears friendTab, so the same button both opens and closes its
-        // list.
-        btn.Click += (_, _) => { friendTab = friendTab == tab ? "" : tab; Page.Content = FriendsPage(); };
-        return btn;
+        // Every child of NavList must be a RadioButton, or this cast throws. Checking a button
+        // fires Nav_Checked, which already shows the page. The Show below covers a button that was
+        // already checked, since no Checked event fires then.
+        foreach (RadioButton rb in NavList.Children)
+            if ((string?)rb.Tag == page) rb.IsChecked = true;
+        Show(page);
     }
 
-    FrameworkElement PersonRow(string avatar, string name, string sub, params Button[] buttons)
+    private async Task LoadInfo()
     {
-        var row = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        // The actions are added first and docked right, so the name text added last fills the
-        // middle.
-        foreach (var b in buttons) actions.Children.Add(b);
-        DockPanel.SetDock(actions, Dock.Right);
-        row.Children.Add(actions);
-        var av = Avatar(avatar, name, 40);
-        av.Margin = new Thickness(0, 0, 12, 0);
-        DockPanel.SetDock(av, Dock.Left);
-        row.Children.Add(av);
-        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(T(name, 15, FontWeights.Bold));
-        text.Children.Add(T(sub, 12, FontWeights.Normal, Soft));
-        row.Children.Add(text);
-        return row;
-    }
-
-    Button RoundButton(string glyph, Color color, string tip, Func<Task> act)
-    {
-        var b = new Button
-        {
-            Width = 38, Height = 38, Margin = new Thickness(8, 0, 0, 0), Cursor = Cursors.Hand, ToolTip = tip,
-            BorderThickness = new Thickness(0), Background = new SolidColorBrush(color), Template = IconButtonTemplate(19),
-            Content = new TextBlock { Text = glyph, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brushes.White }
-        };
-        // The button is disabled before the action is awaited, so a second click can't start
-        // another run while the first is pending.
-        b.Click += async (_, _) => { b.IsEnabled = false; await act(); };
-        return b;
-    }
-
-    static Brush? AvatarBrush(string url)
-    {
-        // Only web addresses load; a file or share path from another player is not opened.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)) return null;
         try
         {
-            var img = new BitmapImage();
-            // The image is decoded at 96 px wide, about twice the 46 px card avatar, which keeps
-            // memory small but sharp on high-DPI screens.
-            img.BeginInit(); img.UriSource = uri; img.DecodePixelWidth = 96; img.EndInit();
-            return new ImageBrush(img) { Stretch = Stretch.UniformToFill };
+            // The 6 s timeout is shorter than the 10 s refresh tick.
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
+            var json = await http.GetStringAsync(cfg.Server.TrimEnd('/') + "/api/public");
+            // Clone detaches the element from the parsed document so info stands on its own.
+            info = JsonDocument.Parse(json).RootElement.Clone();
         }
-        catch { return null; }
+        catch { info = null; }
+
+        if (info is { } i)
+        {
+            // online 12 with max 40 gives "12 / 40 ออนไลน์". Without an integer max it shows "12
+            // ออนไลน์".
+            if (i.TryGetProperty("online", out var on) && on.TryGetInt32(out var c))
+                OnlineChip.Text = i.TryGetProperty("max", out var m) && m.TryGetInt32(out var mx)
+                    ? $"{c} / {mx} ออนไลน์" : $"{c} ออนไลน์";
+        }
+        // Only pages that show live server data are rebuilt after each poll. Other pages keep what
+        // the user is editing.
+        if (current is "home" or "server" or "news" or "community" or "prime") Show(current);
     }
 
-    /// <summary>
-    /// t is a millisecond timestamp and t &lt;= 0 means the friend was never seen. A t later than
-    /// now is clamped to zero minutes, so it reads as just now.
-    /// </summary>
-    static string Ago(long t, long now)
+    private void Nav_Checked(object sender, RoutedEventArgs e)
     {
-        if (t <= 0) return "ไม่เคยเห็น";
-        var m = Math.Max(0, (now - t) / 60000);
-        if (m < 1) return "เมื่อสักครู่";
-        if (m < 60) return $"{m} นาทีก่อน";
-        // Rounds to the nearest hour, e.g. 89 min gives 119/60 = 1 h and 90 min gives 2 h. Because
-        // m is at least 60 here, h is at least 1.
-        var h = (m + 30) / 60;
-        // Days round the same way, so 24 to 35 h shows 1 day and 36 h shows 2 days.
-        return h >= 24 ? $"{(h + 12) / 24} วันก่อน" : $"{h} ชั่วโมงก่อน";
+        // Checked can fire while the XAML is still loading. The constructor's Show("home") draws
+        // the first page instead.
+        if (IsLoaded && sender is RadioButton rb) Show((string)rb.Tag);
     }
+
+    private void Show(string page)
+    {
+        // The HUD preview timer runs only on the hud page.
+        if (page != "hud") hudPreview.Stop();
+        // Runs on entering the skin page, not when it is rebuilt.
+        if (page == "skin" && current != "skin") SkinPageOpened();
+        current = page;
+        App.UiState["page"] = page;
+        ReportState();
+        SetTitle(page);
+        Page.Content = page switch
+        {
+            "server" => ServerPage(),
+            "settings" => SettingsPage(),
+            "community" => CommunityPage(),
+            "hud" => HudPage(),
+            "news" => NewsPage(),
+            "help" => HelpPage(),
+            "prime" => PrimePage(),
+            "storage" => StoragePage(),
+            "shop" => ShopPage(),
+            "online" => OnlinePage(),
+            "skin" => SkinPage(),
+            "map" => MapPage(),
+            "looks" => LooksPage(),
+            "stats" => StatsPage(),
+            "roles" => RolesPage(),
+            "sound" => SoundPage(),
+            "bag" => BagPage(),
+            "friends" => FriendsPage(),
+            "profile" => ProfilePage(),
+            _ => HomePage(),
+        };
+        PageIn();
+    }
+
+    /// <summary>หน้าใหม่เลื่อน/ค่อย ๆ ปรากฏ จะได้รู้ว่า "มันเปลี่ยน" ไม่ใช่วาดรัว ๆ  เมนูกับกรอบคงเดิม
+    /// ไม่เลื่อนตาม (สั่น).</summary>
+    private void PageIn()
+    {
+        // Rebuilding the same page, as each poll does, is not animated. Otherwise live pages would
+        // flash every 10 s.
+        if (current == lastShown || Page.Content is not UIElement el) { lastShown = current; return; }
+        lastShown = current;
+        var t = new TranslateTransform(0, 8);
+        el.RenderTransform = t;
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
+        el.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)) { EasingFunction = ease });
+        t.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(8, 0, TimeSpan.FromMilliseconds(160)) { EasingFunction = ease });
+    }
+
+    /// <summary>หน้าที่เปิดอยู่ตอนนี้.</summary>
+    public string CurrentPage => current ?? "home";
+
+    private void FitMascot() { }
+
+    private void SetTitle(string page)
+    {
+        // An unknown page shows "Unicorn Island" with an empty subtitle.
+        var t = PageNames.GetValueOrDefault(page, ("Unicorn Island", ""));
+        PageTitle.Text = t.Title; PageSub.Text = t.Sub;
+    }
+
+    public void ShowUpdated() => VersionText.Text = "✨ อัปเดตเป็น v" + Updater.Display + " แล้ว";
+
+    private async void Update_Click(object sender, RoutedEventArgs e)
+    {
+        UpdateBtn.IsEnabled = false; VersionText.Text = "กำลังตรวจหาอัปเดต…";
+        try
+        {
+            var applied = await Updater.CheckAndApply(cfg.Server, s => VersionText.Text = s, false);
+            // A non-null result means the update was applied, so the app exits with the button
+            // still disabled.
+            if (applied is not null) { Application.Current.Shutdown(); return; }
+            VersionText.Text = "เป็นเวอร์ชันล่าสุดแล้ว (v" + Updater.Display + ")";
+        }
+        catch (Exception ex) { VersionText.Text = "ตรวจอัปเดตไม่ได้: " + ex.Message; }
+        UpdateBtn.IsEnabled = true;
+    }
+
+    // ===================== ขอบเขต/ลาก + ดับเบิลคลิกขยาย =====================
+
+    private void Drag(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ChangedButton == MouseButton.Left && e.ClickCount == 2) { ToggleMax(); return; }
+        // DragMove needs the left button still held; the catch below covers a release in between.
+        if (e.ChangedButton != MouseButton.Left || Mouse.LeftButton != MouseButtonState.Pressed) return;
+        // ดึงจากตอนขยาย: คืนขนาด แล้ว "คงจุดที่จับไว้" ไม่งั้นหน้าต่างกระโดดชิดซ้ายบน
+        if (WindowState == WindowState.Maximized)
+        {
+            var cursor = PointToScreen(e.GetPosition(this));
+            // Horizontal fraction of the window where it was grabbed. Clicking at x = 960 in a
+            // 1920-wide maximized window gives 0.5, so the restored window is placed with the
+            // cursor at its middle. Math.Max guards against a zero width.
+            var frac = e.GetPosition(this).X / Math.Max(1, ActualWidth);
+            WindowState = WindowState.Normal;
+            var source = PresentationSource.FromVisual(this);
+            // TransformFromDevice turns device pixels into DIPs. At 150% scaling M11 is about
+            // 0.667, so screen pixel 1500 becomes 1000 DIP. Without a presentation source the
+            // factor stays 1.
+            var dpiScaleX = source?.CompositionTarget?.TransformFromDevice.M11 ?? 1;
+            var dpiScaleY = source?.CompositionTarget?.TransformFromDevice.M22 ?? 1;
+            // PointToScreen ให้ device units; WPF Left/Top ใช้ DIP
+            Left = cursor.X * dpiScaleX - Width * frac;
+            // Puts the cursor 20 DIP below the top edge, inside the drag bar.
+            Top = cursor.Y * dpiScaleY - 20;
+        }
+        try { DragMove(); } catch (InvalidOperationException) { }
+    }
+
+    private void Min_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+    private void Max_Click(object sender, RoutedEventArgs e) => ToggleMax();
+    private void ToggleMax() => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
+    /// <summary>พอดี "พื้นที่ใช้ได้" (หลังหัก แถบงาน) ของจอที่หน้าต่างอยู่ — เครื่องเดิมพื้นที่มากพอให้อ่านสบาย,
+    /// เครื่องเล็ก ๆ หน้าต่างที่ใหญ่เกินจะมิดจอจนคนคิดว่ามันหาย.</summary>
+    private void FitScreen()
+    {
+        var wa = SystemParameters.WorkArea;
+        // On a small screen the minimum drops to the 96% cap below. A 700-wide work area gives
+        // MinWidth 672.
+        MinWidth = Math.Min(720, wa.Width * 0.96);
+        MinHeight = Math.Min(500, wa.Height * 0.96);
+        // A saved size of zero or less means none was saved, so the XAML size is kept.
+        var w = cfg.LauncherW > 0 ? cfg.LauncherW : Width;
+        var h = cfg.LauncherH > 0 ? cfg.LauncherH : Height;
+        // On a 1920-wide work area the width is capped at 1843.2.
+        Width = Math.Clamp(w, MinWidth, wa.Width * 0.96);
+        Height = Math.Clamp(h, MinHeight, wa.Height * 0.96);
+        // Centers within the work area, including its offset when the taskbar sits left or top.
+        Left = wa.Left + (wa.Width - Width) / 2;
+        Top = wa.Top + (wa.Height - Height) / 2;
+        // Leaves 16 DIP of slack over the work area for the maximized window. The 7 DIP Frame
+        // margin in OnStateChanged pads content back in.
+        MaxWidth = wa.Width + 16;
+        MaxHeight = wa.Height + 16;
+        // SizeChanged has not run yet, so the rail layout is set here for the starting width.
+        Compact(Width);
+    }
+
+    /// <summary>ตอนขยาย ไม่มีขอบสีชมพู/มุมโค้ง และปุ่มขยายเปลี่ยนเป็นคืนขนาด.</summary>
+    private void OnStateChanged()
+    {
+        bool full = WindowState == WindowState.Maximized;
+        Frame.CornerRadius = new CornerRadius(full ? 0 : 22);
+        Frame.BorderThickness = new Thickness(full ? 0 : 2);
+        Frame.Margin = new Thickness(full ? 7 : 0); // reserve maximized shell padding
+        MaxBtn.Content = full ? "❐" : "▢";
+        MaxBtn.ToolTip = full ? "คืนขนาดเดิม" : "ขยายเต็มจอ (ดับเบิลคลิกแถบด้านบนก็ได้)";
+    }
+
+    /// <summary>จอแคบ: หุบเมนูเหลือไอคอน แล้ว tooltip แทนชื่อ.</summary>
+    private void Compact(double width)
+    {
+        bool small = width < 1000;
+        // Only crossing the 1000 DIP line rebuilds the rail, not every resize event.
+        if (small == compact) return;
+        compact = small;
+        RailCol.Width = new GridLength(small ? 78 : 214);
+        LogoText.Visibility = small ? Visibility.Collapsed : Visibility.Visible;
+        foreach (var rb in NavList.Children.OfType<RadioButton>())
+        {
+            rb.Width = small ? 52 : 186;
+            rb.Padding = small ? new Thickness(14, 0, 0, 0) : new Thickness(14, 0, 10, 0);
+            if (rb.Content is StackPanel sp && sp.Children.Count > 1)
+            {
+                // The last child is the label; the icon stays visible.
+                var label = sp.Children[^1];
+                label.Visibility = small ? Visibility.Collapsed : Visibility.Visible;
+                // The tooltip comes from the label's first TextBlock and is set once.
+                if (rb.ToolTip is null && label is StackPanel tl && tl.Children.Count > 0 && tl.Children[0] is TextBlock title)
+                    rb.ToolTip = title.Text;
+                if (!small) rb.ToolTip = null; // มีชื่อภาษาไทยอยู่แล้ว
+            }
+        }
+    }
+
+    /// <summary>เก็บขนาดไว้ครั้งหน้า — เฉพาะขนาดปกติ และไม่ใช่ระหว่างถ่ายภาพธีม.</summary>
+    private void RememberSize()
+    {
+        // Stopping makes each burst of resizing save once.
+        sizeSave.Stop();
+        if (WindowState != WindowState.Normal || App.ThemeShots is not null) return;
+        // Sizes are stored as whole DIPs.
+        cfg.LauncherW = Math.Round(Width); cfg.LauncherH = Math.Round(Height); cfg.Save();
+    }
+    /// <summary>
+    /// Closing only hides the window, which stops the refresh timer through IsVisibleChanged.
+    /// </summary>
+    private void Close_Click(object sender, RoutedEventArgs e) => Hide();
+
+    // ===================== ชิ้นส่วน UI เล็ก ๆ =====================
+
+    private static TextBlock T(string text, double size = 13, FontWeight? weight = null, Color? color = null, double opacity = 1) =>
+        new() { Text = text, FontSize = size, FontWeight = weight ?? FontWeights.Normal, Foreground = new SolidColorBrush(color ?? Ink), Opacity = opacity, TextWrapping = TextWrapping.Wrap };
+
+    private Border Card(UIElement child, Thickness? margin = null) => new()
+    {
+        Style = (Style)FindResource("Card"),
+        Child = child,
+        Margin = margin ?? new Thickness(0, 0, 0, 12),
+    };
+
+    private Border TagPill(string text) => new()
+    {
+        Style = (Style)FindResource("Tag"),
+        Child = T(text, 12, FontWeights.SemiBold, Color.FromRgb(0x3B, 0x6E, 0xC4)),
+    };
+
+    private static Image Img(string name, double w, double h, double radius)
+    {
+        var img = new Image
+        {
+            Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/ui/" + name + ".jpg")),
+            Width = w, Height = h, Stretch = Stretch.UniformToFill,
+        };
+        img.Clip = new RectangleGeometry(new Rect(0, 0, w, h), radius, radius);
+        return img;
+    }
+
+    /// <summary>ไอคอนอีโมจิในวงกลม พื้นสีพาสเทล.</summary>
+    private static Border Emoji(string e, Color bg, double size = 46) => new()
+    {
+        Width = size, Height = size, CornerRadius = new CornerRadius(size / 2), Background = new SolidColorBrush(bg),
+        Child = new TextBlock
+        {
+            Text = e, FontFamily = new FontFamily("Segoe UI Emoji"), FontSize = size * 0.45, Foreground = Brushes.White,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+        },
+    };
+
+    private Border Tile(string emoji, Color bg, Color tint, string label, string value) => new()
+    {
+        CornerRadius = new CornerRadius(20), Background = new SolidColorBrush(bg), BorderBrush = Brushes.White, BorderThickness = new Thickness(2),
+        Padding = new Thickness(14, 12, 14, 12), Margin = new Thickness(0, 0, 10, 0),
+        Child = new StackPanel { Orientation = Orientation.Horizontal, Children =
+        {
+            Emoji(emoji, tint),
+            new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Children =
+            {
+                T(label, 12, FontWeights.Normal, Soft),
+                T(value, 19, FontWeights.Bold, tint),
+            }},
+        }},
+    };
+
+    private StackPanel Section(string emoji, string title, string? linkText = null, string? linkPage = null)
+    {
+        var head = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+        if (linkText is not null)
+        {
+            var link = T(linkText + " →", 12, FontWeights.SemiBold, Pink);
+            link.Cursor = Cursors.Hand;
+            // linkPage must be given whenever linkText is.
+            link.MouseLeftButtonUp += (_, _) => ShowPage(linkPage!); // ใช้ "สลับแบบไฮไลต์เมนูด้วย" ไม่ใช่ Show เฉย ๆ
+            DockPanel.SetDock(link, Dock.Right);
+            head.Children.Add(link);
+        }
+        var left = new StackPanel { Orientation = Orientation.Horizontal, Children =
+        {
+            Emoji(emoji, Pink, 30),
+            new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Pink), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center },
+        }};
+        head.Children.Add(left);
+        return new StackPanel { Children = { head } };
+    }
+
+    private string S(string key, string fallback) =>
+        info is { } i && i.TryGetProperty(key, out var v) ? v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : v.ToString() : fallback;
 }
