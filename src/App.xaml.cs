@@ -243,8 +243,7 @@ public partial class App : Application
                 File.WriteAllText(Path.Combine(e.Args[li + 1], "steam-fail.html"), SteamLogin.DonePage(false));
                 SetupWindow.ShotDir = e.Args[li + 1];
             }
-            var sw = new SetupWindow(new Settings());
-            sw.ShowDialog();
+            new SetupWindow(new Settings()).ShowDialog();
             Shutdown();
             return;
         }
@@ -345,7 +344,7 @@ public partial class App : Application
             // Attach to a snapshot of this process.
             using var target = Microsoft.Diagnostics.Runtime.DataTarget.CreateSnapshotAndAttach(Environment.ProcessId);
             using var rt = target.ClrVersions[0].CreateRuntime();
-            var thread = rt.Threads.FirstOrDefault(t => (int)t.ManagedThreadId == uiThreadId);
+            var thread = rt.Threads.FirstOrDefault(t => t.ManagedThreadId == uiThreadId);
             if (thread is null) return "stack: no UI thread";
             var frames = new System.Collections.Generic.List<string>();
             foreach (var fr in thread.EnumerateStackTrace(false))

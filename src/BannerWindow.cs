@@ -98,7 +98,7 @@ public sealed class BannerWindow : Window
         anim.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.85 + hold))));
         // Next is posted at background priority instead of being called from inside the Completed
         // handler.
-        anim.Completed += (_, _) => Dispatcher.BeginInvoke((Action)Next, System.Windows.Threading.DispatcherPriority.Background);
+        anim.Completed += (_, _) => Dispatcher.BeginInvoke(Next, System.Windows.Threading.DispatcherPriority.Background);
         box.BeginAnimation(OpacityProperty, anim);
     }
 

@@ -221,11 +221,11 @@ public sealed class DinoModelView : Grid
             texturedMesh.Freeze();
         }
         // 512 by 512 at 4 bytes per pixel is 1,048,576 bytes, reused on every paint.
-        skinPixels ??= new byte[512 * 512 * 4];
+        skinPixels ??= new byte[SkinTextures.Size * SkinTextures.Size * 4];
         SkinTextures.Compose(mask, areas, colourOf, lastLook.Female, skinPixels);
         if (skinBitmap is null)
         {
-            skinBitmap = new WriteableBitmap(512, 512, 96, 96, PixelFormats.Bgr32, null);
+            skinBitmap = new WriteableBitmap(SkinTextures.Size, SkinTextures.Size, 96, 96, PixelFormats.Bgr32, null);
             // Absolute units make texture coordinates 0 to 1 span the whole bitmap, however little
             // of it the mesh uses.
             material.Brush = new ImageBrush(skinBitmap)
@@ -234,7 +234,7 @@ public sealed class DinoModelView : Grid
         else if (material.Brush is not ImageBrush)
             material.Brush = new ImageBrush(skinBitmap)
                 { ViewportUnits = BrushMappingMode.Absolute, Viewport = new(0, 0, 1, 1), Stretch = Stretch.Fill };
-        skinBitmap.WritePixels(new Int32Rect(0, 0, 512, 512), skinPixels, 512 * 4, 0);
+        skinBitmap.WritePixels(new Int32Rect(0, 0, SkinTextures.Size, SkinTextures.Size), skinPixels, SkinTextures.Size * 4, 0);
         body.Geometry = texturedMesh;
         return true;
     }

@@ -196,7 +196,7 @@ internal static class DiscordRpc
             ["small_text"] = "Example Community",
         };
 
-        var obj = new
+        return JsonSerializer.Serialize(new
         {
             details,
             state,
@@ -208,8 +208,7 @@ internal static class DiscordRpc
                 new { label = "เว็บไซต์", url = SiteUrl },
             },
             instance = false,
-        };
-        return JsonSerializer.Serialize(obj);
+        });
     }
 
     static string ClearJson()

@@ -100,10 +100,9 @@ public static class FrameFx
     static TextBlock Text(string t, double size, Color c)
     {
         // Glyphs stay at least 7 so they still render on tiny faces.
-        var tb = new TextBlock { Text = t, FontSize = Math.Max(7, size), Foreground = new SolidColorBrush(c),
+        return new TextBlock { Text = t, FontSize = Math.Max(7, size), Foreground = new SolidColorBrush(c),
             IsHitTestVisible = false,
             Effect = new DropShadowEffect { Color = Colors.White, BlurRadius = 4, ShadowDepth = 0, Opacity = 0.9 } };
-        return tb;
     }
 
     static void Place(FrameworkElement e, double x, double y)

@@ -137,7 +137,7 @@ public static class FxGate
         // Cleared at the start of Refresh, so events raised during Refresh post another one.
         scheduled = true;
         // Background priority runs after input and rendering work.
-        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, (Action)Refresh);
+        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, Refresh);
 
         // no matter how a window dies - alt+F4, taskkill, a dialog closed without going
         // through Back - nobody calls Release, the page keeps its clocks, and the gallery's

@@ -37,9 +37,8 @@ internal static class Glb
         (byte[] Data, int Stride) View(int i)
         {
             if (viewCache.TryGetValue(i, out var cached)) return cached;
-            var v = views[i];
             // Views are decoded once, since several accessors may share a compressed view.
-            return viewCache[i] = ReadBufferView(f, bin, v);
+            return viewCache[i] = ReadBufferView(f, bin, views[i]);
         }
 
         double[] Accessor(int i, out int comps)

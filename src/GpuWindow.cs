@@ -36,9 +36,8 @@ public static class GpuWindow
         w.SourceInitialized += (_, _) =>
         {
             var h = new WindowInteropHelper(w).Handle;
-            var src = HwndSource.FromHwnd(h);
             // Undrawn pixels clear to zero alpha instead of a colour.
-            src.CompositionTarget.BackgroundColor = Colors.Transparent;
+            HwndSource.FromHwnd(h).CompositionTarget.BackgroundColor = Colors.Transparent;
             // AllowsTransparency is off (it routes present through GDI and wastes energy), so
             // the window is no longer DWM-composited and extends nothing by default. without
             // this, WPF clears the swap chain to opaque black - and since the only transparent

@@ -130,9 +130,8 @@ namespace SolriVan
         public void KeepClickThrough()
         {
             if (moving || hwnd == nint.Zero) return;
-            // 0x00080020 is WS_EX_LAYERED together with WS_EX_TRANSPARENT; if either bit has been
-            // cleared, both are set again.
-            if ((GetWindowLong(hwnd, GWL_EXSTYLE) & 0x00080020) != 0x00080020) SetClickThrough(true);
+            // If either WS_EX_LAYERED or WS_EX_TRANSPARENT has been cleared, both are set again.
+            if ((GetWindowLong(hwnd, GWL_EXSTYLE) & (WS_EX_LAYERED | WS_EX_TRANSPARENT)) != (WS_EX_LAYERED | WS_EX_TRANSPARENT)) SetClickThrough(true);
         }
 
         private void SetClickThrough(bool on)

@@ -63,7 +63,7 @@ public partial class LauncherWindow : Window
         stack.Children.Add(T("ตัวดำสนิท ส่วนที่เรืองแสงไล่จากหัวไปหาง · ทุกคนในเกมเห็น", 12, FontWeights.Normal, Soft));
         stack.Children.Add(T("🔒 ตอนนี้เฉพาะแอดมิน · เปิดให้ผู้เล่นผ่านกล่องสุ่มสกินเร็วๆ นี้", 11.5, FontWeights.SemiBold, System.Windows.Media.Color.FromRgb(245, 158, 11)));
         var picLbl = T("① เลือกชุดก่อน", 13, FontWeights.Bold);
-        (picLbl as TextBlock)!.Margin = new Thickness(0, 10, 0, 0);
+        picLbl.Margin = new Thickness(0, 10, 0, 0);
         stack.Children.Add(picLbl);
 
         var toggle = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
@@ -79,7 +79,7 @@ public partial class LauncherWindow : Window
             : "สีปัจจุบัน: ตัวดำ การ์ดเรือง ตา หงอน รายละเอียด ปาก ฟัน เล็บ วาบขาวตอนชาร์จเต็ม · ปรับเองได้ทุกส่วน",
             11.5, FontWeights.Normal, Soft));
         var pick = T("② ใส่สีทั้งชุดจากการ์ด หรือ ③ ปรับเองทีละส่วนด้านล่าง (ในหมวดที่เลือก)", 13, FontWeights.Bold);
-        (pick as TextBlock)!.Margin = new Thickness(0, 8, 0, 0);
+        pick.Margin = new Thickness(0, 8, 0, 0);
         stack.Children.Add(pick);
         var cards = new WrapPanel { Margin = new Thickness(0, 10, 0, 4) };
         foreach (var (k, bg, by) in GzSets)

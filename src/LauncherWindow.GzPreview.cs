@@ -69,7 +69,7 @@ partial class LauncherWindow
         var e00 = Color.FromRgb(10, 10, 12);
         foreach (var fp in flowPreviews)
         {
-            var (cells, key, h1, gz, mix) = fp;
+            var (cells, _, h1, gz, mix) = fp;
             for (int i = 0; i < cells.Length; i++)
             {
                 Color c;

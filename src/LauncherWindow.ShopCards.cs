@@ -38,7 +38,7 @@ namespace SolriVan
                 // th-TH formats with the Buddhist calendar, so the year prints 543 above the
                 // Gregorian one. If the zone id cannot be found, it falls back to machine-local
                 // time and the current culture.
-                try { var d = DateTimeOffset.FromUnixTimeMilliseconds(endMs); var tz = TimeZoneInfo.FindSystemTimeZoneById("SE Asia Standard Time"); exp = TimeZoneInfo.ConvertTime(d, tz).ToString("d MMM yyyy HH:mm", new System.Globalization.CultureInfo("th-TH")); } catch { var d = DateTimeOffset.FromUnixTimeMilliseconds(endMs); exp = d.ToLocalTime().ToString("d MMM yyyy HH:mm"); }
+                try { var d = DateTimeOffset.FromUnixTimeMilliseconds(endMs); exp = TimeZoneInfo.ConvertTime(d, TimeZoneInfo.FindSystemTimeZoneById("SE Asia Standard Time")).ToString("d MMM yyyy HH:mm", new System.Globalization.CultureInfo("th-TH")); } catch { exp = DateTimeOffset.FromUnixTimeMilliseconds(endMs).ToLocalTime().ToString("d MMM yyyy HH:mm"); }
                 bottom.Children.Add(new Border { Background = Wa(26), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(0, 0, 0, 12), Child = Tx((mine == key ? "✓ ใช้งานอยู่" : "มีอยู่") + " · ถึง " + exp, 13, FontWeights.SemiBold, look.AccentBrush()) });
             }
             var cta = Tx((endMs > 0 ? "ต่ออายุ" : "เลือก") + " " + U, 14.5, FontWeights.Bold, white);
@@ -72,8 +72,7 @@ namespace SolriVan
             upper.Children.Add(bl);
 
             double tile = big ? 164 : 132; // uniform char tile, bigger for big cards
-            var tierPng = "/shop/member/" + key + ".png";
-            var img = WebPic(tierPng, tile); img.HorizontalAlignment = HorizontalAlignment.Center;
+            var img = WebPic("/shop/member/" + key + ".png", tile); img.HorizontalAlignment = HorizontalAlignment.Center;
             // A NaN width leaves the width automatic, so only the height is fixed to the tile.
             img.Width = double.NaN; img.Height = tile;
             // ไม่บังคับตายตัว (เอนได้ ยืดได้) พร้อมเงาให้ลอยดูแพง

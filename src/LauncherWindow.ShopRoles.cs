@@ -19,7 +19,7 @@ public partial class LauncherWindow : Window
     {
         // Baseline coin balance, or -1 when no shop data with a wallet is loaded yet, so the first
         // balance that loads later counts as a change.
-        var before = shop is { } s && s.TryGetProperty("wallet", out var w) ? (long)w.GetProperty("couple").GetInt64() : -1;
+        var before = shop is { } s && s.TryGetProperty("wallet", out var w) ? w.GetProperty("couple").GetInt64() : -1;
         var until = DateTime.UtcNow.AddMinutes(10);
         // Only one watcher runs at a time; starting again replaces the old timer and restarts the
         // ten-minute window.
@@ -31,7 +31,7 @@ public partial class LauncherWindow : Window
             if (DateTime.UtcNow > until) { topupWatch.Stop(); return; }
             // Reloads the shop first so the check below compares against fresh data.
             await LoadShop();
-            if (shop is { } ss && ss.TryGetProperty("wallet", out var ww) && (long)ww.GetProperty("couple").GetInt64() != before)
+            if (shop is { } ss && ss.TryGetProperty("wallet", out var ww) && ww.GetProperty("couple").GetInt64() != before)
                 topupWatch.Stop();          // ยอดเปลี่ยนแล้ว — เลิกเฝ้า
         };
         topupWatch.Start();
@@ -145,7 +145,7 @@ public partial class LauncherWindow : Window
                 list.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(14), Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 3, 0, 3), Child = row,
-                    Background = new SolidColorBrush(Color.FromArgb((byte)200, 255, 255, 255)),
+                    Background = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255)),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(0xDC, 0xE6, 0xF2)), BorderThickness = new Thickness(1.2),
                 });
             }

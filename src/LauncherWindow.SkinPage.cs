@@ -139,7 +139,7 @@ public partial class LauncherWindow : Window
                 var dock = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 dock.Children.Add(T(names[i], 13, FontWeights.Bold, null));
                 ((TextBlock)dock.Children[0]).Width = 18;
-                DockPanel.SetDock((UIElement)dock.Children[0], Dock.Left);
+                DockPanel.SetDock(dock.Children[0], Dock.Left);
                 sliders[idx] = new Slider { Minimum = 0, Maximum = 255, Value = rgb[i], IsSnapToTickEnabled = true, TickFrequency = 1 };
                 sliders[idx].ValueChanged += (_, _) =>
                 {

@@ -89,10 +89,9 @@ public sealed class LiveFeed
         double v(string k) => me.TryGetProperty(k, out var e) ? e.GetDouble() : 0;
         // -1 marks a missing deposit.
         var deposit = root.TryGetProperty("deposit", out var d) ? d.GetInt32() : -1;
-        var partyCards = root.TryGetProperty("partyCards", out var pcEl) && pcEl.ValueKind == JsonValueKind.True;
         // Set before the logged-off check, so the party setting still updates when "me" is not an
         // object.
-        PartyWindow.Cards = partyCards;   // missing key ⇒ off
+        PartyWindow.Cards = root.TryGetProperty("partyCards", out var pcEl) && pcEl.ValueKind == JsonValueKind.True;   // missing key ⇒ off
         if (me.ValueKind != JsonValueKind.Object) return null; // logged off
         return new Me(
             me.GetProperty("name").GetString() ?? "",

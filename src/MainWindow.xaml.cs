@@ -1068,10 +1068,10 @@ public partial class MainWindow : Window
         // low-level hook.
         if (k.Mouse != 0) { (keys ??= new HotkeyHook(hid => Dispatcher.BeginInvoke(() => { if (KeyAllowedNow(hid)) OnHotkey(hid); }))).Set(id, k, true); return; }
 
-        // 1 and 6 are HK_TOGGLE and HK_MAP. They are always claimed, like bare typing keys. A
+        // HK_TOGGLE and HK_MAP are always claimed, like bare typing keys. A
         // claimed key is registered only while the game is in front. FocusPoll calls ApplyHotkeys
         // on every change, which registers or drops it.
-        bool claimed = Bare(k) || id is 1 or 6;                 // typing keys, and the HUD and map keys
+        bool claimed = Bare(k) || id is HK_TOGGLE or HK_MAP;    // typing keys, and the HUD and map keys
         if (claimed && !gameFront) return;
         if (RegisterHotKey(hwnd, id, k.Win32Mods, k.Vk)) return;
 
@@ -1084,7 +1084,7 @@ public partial class MainWindow : Window
     {
         // Ids never passed to Reg (move, quit) are not gated.
         if (!boundKeys.TryGetValue(id, out var k)) return true;
-        bool claimed = Bare(k) || id is 1 or 6;
+        bool claimed = Bare(k) || id is HK_TOGGLE or HK_MAP;
         if (!claimed) return true;
         GetWindowThreadProcessId(GetForegroundWindow(), out uint p);
         // Another process in front: the key counts only while that process is the game, as decided
@@ -1255,7 +1255,7 @@ public partial class MainWindow : Window
     {
         if (moveMode || hwnd == 0) return;     // move mode: the window must be draggable
         // The Direct2D window keeps its own click-through.
-        if (d2d == null && (GetWindowLong(hwnd, GWL_EXSTYLE) & 0x80020) != 0x80020)   // LAYERED | TRANSPARENT
+        if (d2d == null && (GetWindowLong(hwnd, GWL_EXSTYLE) & (WS_EX_LAYERED | WS_EX_TRANSPARENT)) != (WS_EX_LAYERED | WS_EX_TRANSPARENT))
             SetClickThrough(true);
         hints?.KeepClickThrough();             // separate windows — each keeps its own click-through
         partyWin?.KeepClickThrough();
@@ -1271,8 +1271,7 @@ public partial class MainWindow : Window
         // transparent bit back.
         keepEx = WS_EX_LAYERED | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE | (on ? WS_EX_TRANSPARENT : 0);
         // Other extended bits are kept. Only the transparent bit is cleared, then keepEx is added.
-        var ex = (GetWindowLong(hwnd, GWL_EXSTYLE) & ~WS_EX_TRANSPARENT) | keepEx;
-        SetWindowLong(hwnd, GWL_EXSTYLE, ex);
+        SetWindowLong(hwnd, GWL_EXSTYLE, (GetWindowLong(hwnd, GWL_EXSTYLE) & ~WS_EX_TRANSPARENT) | keepEx);
         if (GpuHud) GpuWindow.AfterLayered(hwnd, cfg.Opacity);
     }
 

@@ -65,7 +65,7 @@ internal static class MemDiag
                     string drv = "?";
                     // The version packs four 16-bit parts. For example, 0x0020000F00011234 gives
                     // 32.15.1.4660.
-                    try { if (((IDXGIAdapter)a).CheckInterfaceSupport(typeof(IDXGIDevice).GUID, out long v).Success) drv = $"{v >> 48 & 65535}.{v >> 32 & 65535}.{v >> 16 & 65535}.{v & 65535}"; } catch { }
+                    try { if (a.CheckInterfaceSupport(typeof(IDXGIDevice).GUID, out long v).Success) drv = $"{v >> 48 & 65535}.{v >> 32 & 65535}.{v >> 16 & 65535}.{v & 65535}"; } catch { }
                     // Quotes are swapped so the name stays inside its quotes. The first adapter
                     // has no suffix; the next ones get 2 and 3.
                     string n = (d.Description ?? "").Replace("\"", "'").Trim(), s = parts.Count == 0 ? "" : (parts.Count + 1).ToString();
@@ -121,11 +121,11 @@ internal static class MemDiag
         catch { return -1; }
     }
 
-    public static (long gc, long heaps) Parts() => ((long)GC.GetGCMemoryInfo().TotalCommittedBytes >> 20, Heaps().mb);
+    public static (long gc, long heaps) Parts() => (GC.GetGCMemoryInfo().TotalCommittedBytes >> 20, Heaps().mb);
 
     public static string Fields(long privMb) {
         try {
-            long gc = (long)GC.GetGCMemoryInfo().TotalCommittedBytes >> 20;
+            long gc = GC.GetGCMemoryInfo().TotalCommittedBytes >> 20;
             var (h, segs) = Heaps();
             string gpu2 = "";
             // Node 0 only, summed over all kept adapters. Any failure drops both GPU fields.

@@ -86,7 +86,7 @@ public sealed class ToastWindow : Window
 
     public static Border KillCard(string kind, JsonElement e)
     {
-        var (icon, color, title) = Style(kind);
+        var (_, color, title) = Style(kind);
         var ks = KillStyles.Get(e.TryGetProperty("style", out var style) ? style.GetString() : null);
         var ink = ks is null ? TextInk : Brushes.White;
         var soft = ks is null ? SoftInk : new SolidColorBrush(Color.FromArgb(200, 255, 255, 255));

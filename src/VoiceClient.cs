@@ -37,7 +37,7 @@ public sealed class VoiceClient : IDisposable
     private ISampleProvider? micOut;           // post-resample mic stream (48 kHz mono)
     private WaveOutEvent? speaker;
     private MixingSampleProvider? mixer;
-    private readonly float[] micChunk = new float[960];
+    private readonly float[] micChunk = new float[Frame];
     private IOpusEncoder? encoder;
     private readonly float[] frameIn = new float[Frame];
     private int pendingCount;
@@ -104,10 +104,9 @@ public sealed class VoiceClient : IDisposable
         // When disabled or missing a key or SteamId, voice stays stopped.
         if (!Allowed || !c.VoiceEnabled || string.IsNullOrWhiteSpace(c.Key) || string.IsNullOrWhiteSpace(c.SteamId)) return;
         App.UiState["voice"] = "on";
-        var host = new Uri(c.Server).Host;
         // First IPv4 address only; with none, First throws and the queued start reports it through
         // Failed.
-        server = new IPEndPoint(Dns.GetHostAddresses(host).First(a => a.AddressFamily == AddressFamily.InterNetwork), c.VoicePort);
+        server = new IPEndPoint(Dns.GetHostAddresses(new Uri(c.Server).Host).First(a => a.AddressFamily == AddressFamily.InterNetwork), c.VoicePort);
         // Port 0 lets the OS choose the local port.
         udp = new UdpClient(0);
         try { udp.Client.IOControl((IOControlCode)unchecked((int)0x9800000C), new byte[4], null); } catch { }
@@ -433,8 +432,7 @@ public sealed class VoiceClient : IDisposable
             int drop = Buffer.BufferedBytes - keep;
             if (drop > 0)
             {
-                var junk = new byte[drop];
-                Buffer.Read(junk, 0, drop);   // dump the backlog
+                Buffer.Read(new byte[drop], 0, drop);   // dump the backlog
             }
         }
     }
