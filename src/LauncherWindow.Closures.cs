@@ -30,24 +30,24 @@ namespace SolriVan;
 
 public partial class LauncherWindow : Window
 {
-    private sealed partial class eu
+    private sealed partial class ShopBuyScope
     {
-        internal async void BuyClick(object a, RoutedEventArgs c)
+        internal async void BuyClick(object sender, RoutedEventArgs e)
         {
             // The note shown depends on the grant prefix: carcass items, slot items, or anything
             // else.
-            string note = asp.grant.StartsWith("carcass:")
+            string note = card.grant.StartsWith("carcass:")
                 ? "ของจะเข้าช่องเก็บของ กดใช้ได้ตอนอยู่ในเกม"
-                : asp.grant.StartsWith("slot:")
+                : card.grant.StartsWith("slot:")
                     ? "ช่องเก็บไดโนเพิ่ม 1 ช่อง ถาวร"
                     : "หักจากยอดของคุณ แล้วได้ของทันที";
-            if (!Confirm.Ask(asp.asn, "ซื้อ \"" + asp.name + "\"?", note + "\nซื้อแล้วไม่คืน · กดยอมรับ = ยอมรับข้อตกลงการใช้งาน (game-terms.example/terms)", "ยอมรับข้อตกลงและซื้อ", false, "🛍\uFE0F"))
+            if (!Confirm.Ask(card.owner, "ซื้อ \"" + card.name + "\"?", note + "\nซื้อแล้วไม่คืน · กดยอมรับ = ยอมรับข้อตกลงการใช้งาน (game-terms.example/terms)", "ยอมรับข้อตกลงและซื้อ", false, "🛍\uFE0F"))
                 return;
-            ((UIElement)b).IsEnabled = false;
-            await asp.asn.ShopPost(
+            ((UIElement)button).IsEnabled = false;
+            await card.owner.ShopPost(
                 "/api/shop/buy",
-                "&id=" + Uri.EscapeDataString(asp.id) + (pay != null ? "&pay=" + pay : ""),
-                asp.grant.StartsWith("carcass:") ? "✓ ซื้อ " + asp.name + " แล้ว อยู่ในช่องเก็บของ" : "✓ ได้ " + asp.name + " แล้ว");
+                "&id=" + Uri.EscapeDataString(card.id) + (pay != null ? "&pay=" + pay : ""),
+                card.grant.StartsWith("carcass:") ? "✓ ซื้อ " + card.name + " แล้ว อยู่ในช่องเก็บของ" : "✓ ได้ " + card.name + " แล้ว");
         }
     }
 
@@ -61,7 +61,7 @@ public partial class LauncherWindow : Window
         public string cls;
         public TextBlock previewText;
 
-        internal async void RefreshTick(object a, EventArgs b)
+        internal async void RefreshTick(object sender, EventArgs e)
         {
             // Background refreshes run only while the skin page is shown and the window is
             // visible.
@@ -74,14 +74,14 @@ public partial class LauncherWindow : Window
             return p.Item1 == owner.skinPart;
         }
 
-        internal void PreviewOnMouseUp(object a, MouseButtonEventArgs b)
+        internal void PreviewOnMouseUp(object sender, MouseButtonEventArgs e)
         {
             // During a preview, the change is sent to the game on release or focus loss, not on
             // every intermediate value.
             if (owner.Previewing) owner.SkinChanged();
         }
 
-        internal void PreviewOnFocusLost(object a, KeyboardFocusChangedEventArgs b)
+        internal void PreviewOnFocusLost(object sender, KeyboardFocusChangedEventArgs e)
         {
             if (owner.Previewing) owner.SkinChanged();
         }
@@ -102,7 +102,7 @@ public partial class LauncherWindow : Window
             return pill;
         }
 
-        internal async void PreviewClick(object a, RoutedEventArgs b)
+        internal async void PreviewClick(object sender, RoutedEventArgs e)
         {
             if (owner.Previewing)
             {
@@ -116,7 +116,7 @@ public partial class LauncherWindow : Window
             }
         }
 
-        internal async void ApplyClick(object a, RoutedEventArgs b)
+        internal async void ApplyClick(object sender, RoutedEventArgs e)
         {
             // The button is disabled before awaiting, so a second click cannot start another
             // apply.
@@ -124,7 +124,7 @@ public partial class LauncherWindow : Window
             await owner.ApplySkin();
         }
 
-        internal void RandomizeClick(object a, RoutedEventArgs b)
+        internal void RandomizeClick(object sender, RoutedEventArgs e)
         {
             // The keys are copied first because skinEdit is written inside the loop.
             foreach (string part in owner.skinEdit.Keys.ToList())
@@ -149,19 +149,19 @@ public partial class LauncherWindow : Window
             if (owner.Previewing) owner.SkinChanged();
         }
 
-        internal async void ResetClick(object a, RoutedEventArgs b)
+        internal async void ResetClick(object sender, RoutedEventArgs e)
         {
             owner.skinMsg = "";
             await owner.LoadSkin(true, false);
         }
 
-        internal void ToggleCodeClick(object a, RoutedEventArgs b)
+        internal void ToggleCodeClick(object sender, RoutedEventArgs e)
         {
             owner.skinCodeOpen = !owner.skinCodeOpen;
             owner.Page.Content = owner.SkinPage();
         }
 
-        internal async void ForgetClick(object a, MouseButtonEventArgs b)
+        internal async void ForgetClick(object sender, MouseButtonEventArgs e)
         {
             // Clicks are ignored while a skin set request is still pending.
             if (owner.SkinSetWaiting) return;
@@ -184,7 +184,7 @@ public partial class LauncherWindow : Window
             }
         }
 
-        internal void PreviewTick(object a, EventArgs b)
+        internal void PreviewTick(object sender, EventArgs e)
         {
             // The timer stops itself once the user leaves the skin page.
             if (owner.current != "skin") { owner.skinTick?.Stop(); return; }
@@ -197,7 +197,7 @@ public partial class LauncherWindow : Window
         public string part;
         public SkinPageScope scope;
 
-        internal void PartClick(object a, MouseButtonEventArgs b)
+        internal void PartClick(object sender, MouseButtonEventArgs e)
         {
             scope.owner.skinPart = part;
             scope.owner.Page.Content = scope.owner.SkinPage();
@@ -261,18 +261,18 @@ public partial class LauncherWindow : Window
             Commit(false);
         }
 
-        internal void WheelDown(object a, MouseButtonEventArgs e)
+        internal void WheelDown(object sender, MouseButtonEventArgs e)
         {
             wheelGrid.CaptureMouse();
             PickAt(e.GetPosition(wheelGrid));
         }
 
-        internal void WheelMove(object a, MouseEventArgs e)
+        internal void WheelMove(object sender, MouseEventArgs e)
         {
             if (wheelGrid.IsMouseCaptured) PickAt(e.GetPosition(wheelGrid));
         }
 
-        internal void WheelUp(object a, MouseButtonEventArgs b)
+        internal void WheelUp(object sender, MouseButtonEventArgs e)
         {
             wheelGrid.ReleaseMouseCapture();
             // Live edits go to the local model on every move. The game is updated once, when the
@@ -280,13 +280,13 @@ public partial class LauncherWindow : Window
             if (scope.owner.Previewing) scope.owner.SkinChanged();
         }
 
-        internal void BrightChanged(object a, RoutedPropertyChangedEventArgs<double> e)
+        internal void BrightChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             val = e.NewValue;
             Commit(false);
         }
 
-        internal void HexChanged(object a, TextChangedEventArgs b)
+        internal void HexChanged(object sender, TextChangedEventArgs e)
         {
             string text = hexBox.Text.Trim().TrimStart('#');
             // The focus check ignores text that Commit writes itself. Without it, a programmatic
@@ -307,7 +307,7 @@ public partial class LauncherWindow : Window
         public TextBox codeBox;
         public SkinPageScope scope;
 
-        internal void CopyClick(object a, RoutedEventArgs b)
+        internal void CopyClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -323,12 +323,12 @@ public partial class LauncherWindow : Window
             scope.owner.Page.Content = scope.owner.SkinPage();
         }
 
-        internal void CodeChanged(object a, TextChangedEventArgs b)
+        internal void CodeChanged(object sender, TextChangedEventArgs e)
         {
             scope.owner.skinCodeInput = codeBox.Text;
         }
 
-        internal void LoadCodeClick(object a, RoutedEventArgs b)
+        internal void LoadCodeClick(object sender, RoutedEventArgs e)
         {
             var parsed = ReadSkinCode(codeBox.Text);
             if (parsed == null)
@@ -382,7 +382,7 @@ public partial class LauncherWindow : Window
         public string hx;
         public SwatchScope swatches;
 
-        internal void CellClick(object a, MouseButtonEventArgs b)
+        internal void CellClick(object sender, MouseButtonEventArgs e)
         {
             swatches.owner.skinEdit[swatches.owner.skinPart] = hx;
             swatches.MarkSelected();
@@ -397,7 +397,7 @@ public partial class LauncherWindow : Window
         public System.Windows.Shapes.Path icon;
         public SolidColorBrush soft;
 
-        internal async void CopyClick(object a, RoutedEventArgs b)
+        internal async void CopyClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -418,7 +418,7 @@ public partial class LauncherWindow : Window
             icon.StrokeThickness = 2;
         }
 
-        internal void OpenProfileClick(object a, RoutedEventArgs b)
+        internal void OpenProfileClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -432,9 +432,9 @@ public partial class LauncherWindow : Window
         }
     }
 
-    private sealed partial class fl
+    private sealed partial class GzMixScope
     {
-        public LauncherWindow auq;
+        public LauncherWindow owner;
         public string running;
         public string[] parts;
         public string rawStyle;
@@ -443,14 +443,14 @@ public partial class LauncherWindow : Window
         {
             // FieldColor indexes gzMix directly, so check this first. A missing key throws
             // KeyNotFoundException.
-            return auq.GzRowFields.Contains(f) && auq.gzMix.ContainsKey(f);
+            return owner.GzRowFields.Contains(f) && owner.gzMix.ContainsKey(f);
         }
 
         internal (string, WpfColor) FieldColor(string f)
         {
             // When no set matches, FirstOrDefault yields a default tuple, so the colour is
             // all-zero and transparent.
-            return (f, GzSets.FirstOrDefault(g => g.Item1 == auq.gzMix[f]).Item3);
+            return (f, GzSets.FirstOrDefault(g => g.Item1 == owner.gzMix[f]).Item3);
         }
     }
 }

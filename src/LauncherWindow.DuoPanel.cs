@@ -92,9 +92,9 @@ public partial class LauncherWindow : Window
             cv.Children.Add(new TextBlock { Text = bg, Foreground = Brushes.White, FontWeight = FontWeights.Bold, FontSize = 14, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
             cv.Children.Add(FlowPreview(k, by, true));
             var b = new Button { Content = on ? "✓ กำลังใช้" : "ใส่", Style = (Style)FindResource(on ? "Pill" : "PillPrimary"), Height = 30, Margin = new Thickness(0, 8, 0, 0), IsEnabled = !on };
-            // The finally block resets pillInPlace and disposes the watch even when gzApply
+            // The finally block resets pillInPlace and disposes the watch even when GzApply
             // throws.
-            b.Click += async (_, _) => { var watch = StartPillProgress(); try { await gzApply(k, bg); } finally { pillInPlace = false; watch.Stop(); watch.Dispose(); } };
+            b.Click += async (_, _) => { var watch = StartPillProgress(); try { await GzApply(k, bg); } finally { pillInPlace = false; watch.Stop(); watch.Dispose(); } };
             cv.Children.Add(b);
             cards.Children.Add(new Border
             {
@@ -170,7 +170,7 @@ public partial class LauncherWindow : Window
         apply.Click += async (_, _) =>
         {
             var watch = StartPillProgress();
-            try { await gzApplyMix(); }
+            try { await GzApplyMix(); }
             finally { pillInPlace = false; watch.Stop(); watch.Dispose(); }
         };
         stack.Children.Add(apply);
@@ -182,7 +182,7 @@ public partial class LauncherWindow : Window
             // A tolerance is used because duoPeriod is a double. Exactly one of 6, 4 or 2 is
             // highlighted only if duoPeriod matches it.
             var b = new Button { Content = label, Style = (Style)FindResource(Math.Abs(duoPeriod - v) < 0.01 ? "PillPrimary" : "Pill"), Height = 28, Margin = new Thickness(0, 0, 6, 0) };
-            b.Click += async (_, _) => { await gzRainbow("", label, v); };
+            b.Click += async (_, _) => { await GzRainbow("", label, v); };
             pace.Children.Add(b);
         }
         stack.Children.Add(pace);
@@ -190,7 +190,7 @@ public partial class LauncherWindow : Window
         if (running is not null)
         {
             var off = new Button { Content = "ถอดสกินเรืองแสง (กลับสีเดิม)", Style = (Style)FindResource("Pill"), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-            off.Click += async (_, _) => { await gzRainbow("&off=1", "ถอดแล้ว"); };
+            off.Click += async (_, _) => { await GzRainbow("&off=1", "ถอดแล้ว"); };
             stack.Children.Add(off);
         }
 

@@ -66,7 +66,7 @@ partial class LauncherWindow
         // h0Fixed: โหมดอัดคลิป — ตรึงเฟสเท่านั้น (GzGlow ยังต้องทำงาน ไม่งั้นตัวจะค้างที่เฉดสุดท้าย)
         var h = h0Fixed ?? (DateTime.UtcNow - flowStart).TotalSeconds / Math.Max(1, duoPeriod) % 1;
         // เดโม่: ไล่ + เรือง แบบเกม (ไม่มีสีเทา)
-        var e00 = Color.FromRgb(10, 10, 12);
+        var unlit = Color.FromRgb(10, 10, 12);
         foreach (var fp in flowPreviews)
         {
             var (cells, _, h1, gz, mix) = fp;
@@ -84,7 +84,7 @@ partial class LauncherWindow
                         double g = GzGlow(((h - i * 0.1) % 1 + 1) % 1);
                         // Eyes never fall below 45% of the chosen colour; other parts dim to 8%.
                         double f = mix[i].fld == "EyesColor" ? 0.45 + 0.55 * g : 0.08 + 0.92 * g;
-                        c = Mix(e00, mix[i].live, f);
+                        c = Mix(unlit, mix[i].live, f);
                         // The white flash starts only above g=0.85 and reaches 55% white at g=1.
                         if (g > 0.85 && !gzClassic) c = Mix(c, Colors.White, (g - 0.85) / 0.15 * 0.55); // ส้มแดง→(เหลือง)→ขาว
                     }
@@ -100,7 +100,7 @@ partial class LauncherWindow
                         double g = GzGlow(((h - i * 0.1) % 1 + 1) % 1);
                         // Cell 0 takes the eye floor, as in the mix branch.
                         double f = i == 0 ? 0.45 + 0.55 * g : 0.08 + 0.92 * g;
-                        c = Mix(e00, h1, f);
+                        c = Mix(unlit, h1, f);
                         if (g > 0.85 && !gzClassic) c = Mix(c, Colors.White, (g - 0.85) / 0.15 * 0.55); // ส้มแดง→(เหลือง)→ขาว
                     }
                 }
@@ -109,7 +109,7 @@ partial class LauncherWindow
                     // Each cell is offset by 1/length of a cycle. 0.5-0.5cos is 0 at ph=0 and 1 at
                     // ph=0.5.
                     double ph = (h + (double)i / cells.Length) % 1.0;
-                    c = Mix(e00, h1, 0.5 - 0.5 * Math.Cos(ph * 2 * Math.PI));
+                    c = Mix(unlit, h1, 0.5 - 0.5 * Math.Cos(ph * 2 * Math.PI));
                 }
                 // โหมดอัดคลิป: เปลี่ยนสีสี่เหลี่ยมที่เรนเดอร์อยู่แล้ว ไม่ต้องจับคิว/Relayout (ต้นเหตุของการแค่กพรืด)
                 var b0 = cells[i].Fill;
@@ -189,7 +189,7 @@ partial class LauncherWindow
             cells.Add((cell, hex)); wrap.Children.Add(cell);
         }
         // Kept so RefreshPaletteSel can mark the current pick.
-        _palCells = cells;
+        palCells = cells;
         RefreshPaletteSel();
         return new StackPanel
         {

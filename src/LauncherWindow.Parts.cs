@@ -118,7 +118,7 @@ public partial class LauncherWindow
     // ===================== อันดับ =====================
 
     /// <summary>คอลัมน์อันดับหนึ่งคอลัมน์ (ชื่อ · ค่า · บรรทัดรอง) — 3 อันดับแรกได้สีเหรียญ</summary>
-    private UIElement fv(string emoji, string title, List<(string, string, string)> rows)
+    private UIElement LeaderColumn(string emoji, string title, List<(string, string, string)> rows)
     {
         var col = Section(emoji, title);
         if (rows.Count == 0) col.Children.Add(T("ยังไม่มีข้อมูล", 13, FontWeights.Normal, Soft));
@@ -369,12 +369,12 @@ public partial class LauncherWindow
     }
 
     /// <summary>ใส่สีเรืองทั้งชุด k (เช่น gzred) ตามแบบที่เลือก (สีเก่า / สีปัจจุบัน)</summary>
-    private Task gzApply(string k, string label) =>
-        gzRainbow("&parts=" + Uri.EscapeDataString(GzPartsFor(k)) + "&style=" + GzStyleArg(k, gzClassic), $"ใส่ {label} แล้ว 🦖");
+    private Task GzApply(string k, string label) =>
+        GzRainbow("&parts=" + Uri.EscapeDataString(GzPartsFor(k)) + "&style=" + GzStyleArg(k, gzClassic), $"ใส่ {label} แล้ว 🦖");
 
     /// <summary>ใส่แบบที่ปรับเองทีละส่วน</summary>
-    private Task gzApplyMix() =>
-        gzRainbow(GzMixArg(), gzClassic ? "ใส่สีเก่าที่ปรับเองแล้ว 🦖" : "ใส่แบบที่เลือกแล้ว 🦖");
+    private Task GzApplyMix() =>
+        GzRainbow(GzMixArg(), gzClassic ? "ใส่สีเก่าที่ปรับเองแล้ว 🦖" : "ใส่แบบที่เลือกแล้ว 🦖");
 
     /// <summary>
     /// Parts of the mix as "Part:gzkey" entries; "—" parts (empty key) glow not and are left out.
@@ -391,7 +391,7 @@ public partial class LauncherWindow
     /// Sends a gz skin call. period 0 keeps the current pace. An empty extra resends the mix with
     /// the new pace; "&amp;off=1" removes the glow.
     /// </summary>
-    private async Task gzRainbow(string extra, string label, double period = 0)
+    private async Task GzRainbow(string extra, string label, double period = 0)
     {
         if (period > 0) duoPeriod = period;
         if (extra == "&off=1") { await RainbowCall(extra, label); return; }
@@ -402,9 +402,9 @@ public partial class LauncherWindow
     /// <summary>ไฮไลต์ช่องสีที่เลือกไว้ใน GamePaletteGrid</summary>
     private void RefreshPaletteSel()
     {
-        if (_palCells == null) return;
+        if (palCells == null) return;
         var pick = gzMix?.GetValueOrDefault("EyesColor") ?? "";
-        foreach (var (box, hex) in _palCells)
+        foreach (var (box, hex) in palCells)
         {
             bool on = string.Equals(pick, "#" + hex, StringComparison.OrdinalIgnoreCase);
             box.BorderBrush = on ? Brushes.White : null;

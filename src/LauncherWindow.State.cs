@@ -45,7 +45,7 @@ public partial class LauncherWindow
     private int? skinPattern;
     private Dictionary<string, string>? gzMix;
     private string? gzStyleSeenState;
-    private List<(Border box, string hex)>? _palCells;
+    private List<(Border box, string hex)>? palCells;
     /// <summary>--gzshot: ตัวอย่างสีวิ่งตั้งแต่สร้าง ไม่รอ Loaded.</summary>
     private static bool GzShotMode;
 

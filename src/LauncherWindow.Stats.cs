@@ -100,13 +100,13 @@ public partial class LauncherWindow : Window
             Alive = p.GetProperty("lifeSec").GetInt64(),
         }).ToList();
         var grid = new UniformGrid { Columns = 3 };
-        grid.Children.Add(fv("⚔", "นักล่า (PvP)",
+        grid.Children.Add(LeaderColumn("⚔", "นักล่า (PvP)",
             all.Where(p => p.Kills > 0).OrderByDescending(p => p.Kills).Take(10)
                .Select(p => (p.Name, p.Kills + " kills", $"ตาย {p.Deaths} · K/D {(p.Deaths == 0 ? p.Kills : (double)p.Kills / p.Deaths):0.0}")).ToList()));
-        grid.Children.Add(fv("🕒", "รอดนานสุด",
+        grid.Children.Add(LeaderColumn("🕒", "รอดนานสุด",
             all.Where(p => p.Best > 0).OrderByDescending(p => p.Best).Take(10)
                .Select(p => (p.Name, Dur(p.Best), p.Alive > 0 ? "ชีวิตนี้ " + Dur(p.Alive) + " (ยังรอดอยู่)" : "")).ToList()));
-        grid.Children.Add(fv("🎮", "เล่นนานสุด",
+        grid.Children.Add(LeaderColumn("🎮", "เล่นนานสุด",
             all.Where(p => p.Play > 0).OrderByDescending(p => p.Play).Take(10)
                .Select(p => (p.Name, Dur(p.Play), "")).ToList()));
         page.Children.Add(grid);
